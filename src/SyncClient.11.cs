@@ -328,7 +328,7 @@ namespace SyncClient
 
 				// Resets the day-close flags on every row. The change is saved together with the
 				// new receipts.
-				foreach (var storeDayClose in _context.StoreDayClose)
+				foreach (var storeDayClose in _context.StoreDayCloses)
 				{
 					storeDayClose.TranServerLocalNullTypetax1 = true;
 					storeDayClose.ProcessTran = false;

@@ -21,7 +21,7 @@ namespace SyncClient
         /// upserts them. Any failure is logged and swallowed, so the caller can go on to the next
         /// table.
         /// </summary>
-        private async Task BigImportService<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
+        private async Task SyncInBigLastUpdateTime<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
             where TEntity : class, ILastUpdateTime
         {
             try
@@ -54,7 +54,7 @@ namespace SyncClient
         /// <summary>
         /// Same flow for entities that carry ModifyTime instead of LastUpdateTime.
         /// </summary>
-        private async Task BigImportService<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
+        private async Task SyncInBigModifyTime<TDto, TEntity>(string tableName, Func<TDto, object[]> keySelector, bool useIdentityInsert = false)
            where TEntity : class, IModifyTime
         {
             try

@@ -1,8 +1,6 @@
 using AutoMapper;
 using Dtos;
-using Dtos.PrimaryKeys;
 using Entities.Entities;
-using Entities.Entities.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,23 +8,14 @@ using Microsoft.Extensions.Logging;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
-using Entities.Extensions;
 using System.Net.Http.Json;
-using SyncClient.Helpers;
 using System.ComponentModel.Design;
 using System;
-using SyncClient.Interfaces;
 using System.Data.Common;
 using System.Xml.Serialization;
-using Services.Services.Interfaces;
-using Dtos.Licensing;
 using System.IO.Compression;
-using Entities.Entities.Enums;
-using Entities.Entities.Exceptions;
 using Microsoft.Extensions.Configuration.Json;
-using Entities.Extensions.Exceptions;
 using Microsoft.Data.SqlClient;
-using SyncClient.Helpers.SyncHelpers;
 
 namespace SyncClient
 {

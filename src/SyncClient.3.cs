@@ -259,10 +259,10 @@ namespace SyncClient
                     .Select(s => s.CompanyId)
                     .First();
 
-                var downloadedProducts = await SyncEntityAsync<ProductDto, Product>("Products", "lastProductId", modify: null, dto => [dto.ProductId],
-                    isOldDto: false, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, afterCreate: null);
+                var downloadedProducts = await SyncEntityAsync<ProductDto, Product>("Products", "lastProductId", lastEntityValue: null, dto => [dto.ProductId],
+                    autoIdentity: false, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
 
-                await UpsertDtos<ProductDto, Product>(tableName, dto => [dto.ProductId], isOldDto: false, downloadedProducts);
+                await UpsertDtos<ProductDto, Product>(tableName, dto => [dto.ProductId], useIdentityInsert: false, downloadedProducts);
 
                 var productIds = downloadedProducts.Select(p => p.ProductId).Distinct().ToList();
                 // Product ids are deleted in chunks of "top" so that each statement stays within
@@ -279,9 +279,9 @@ namespace SyncClient
                     // not linger locally.
                     await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
-                var productFeatureDtos = await SyncEntityAsync<ProductFeatureDto, ProductFeature>("ProductFeatures", "lastProductFeatureId", modify: null, dto => [dto.ProductFeatureId], isOldDto: true,
-                    lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, afterCreate: null);
-                await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, dto => [dto.ProductFeatureId], isOldDto: true, productFeatureDtos);
+                var productFeatureDtos = await SyncEntityAsync<ProductFeatureDto, ProductFeature>("ProductFeatures", "lastProductFeatureId", lastEntityValue: null, dto => [dto.ProductFeatureId], autoIdentity: true,
+                    lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
+                await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, dto => [dto.ProductFeatureId], useIdentityInsert: true, productFeatureDtos);
 
                 for (int i = 0; i < productIds.Count; i += chunkSize)
                 {
@@ -289,9 +289,9 @@ namespace SyncClient
                     var placeholders = string.Join(",", chunk.Select((_, index) => "{" + index + "}"));
                     await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
-                var productSupplerDtos = await SyncEntityAsync<ProductSupplierDto, ProductSupplier>("ProductSuppliers", "lastProductSupplierId", modify: null, dto => [dto.ProductSupplierId],
-                    isOldDto: true, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, afterCreate: null);
-                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, dto => [dto.ProductSupplierId], isOldDto: true, productSupplerDtos);
+                var productSupplerDtos = await SyncEntityAsync<ProductSupplierDto, ProductSupplier>("ProductSuppliers", "lastProductSupplierId", lastEntityValue: null, dto => [dto.ProductSupplierId],
+                    autoIdentity: true, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
+                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, dto => [dto.ProductSupplierId], useIdentityInsert: true, productSupplerDtos);
 
 
                 // Styles and barcodes each keep their own watermark, because their ModifyTime
@@ -299,17 +299,17 @@ namespace SyncClient
                 var lastStyleUpdateTime = _context.Styles.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastStyleUpdateTimeUri = Uri.EscapeDataString(lastStyleUpdateTime.ToString("o"));
 
-                var styleDtos = await SyncEntityAsync<StyleDto, Style>("Styles", "lastStyleId", null, dto => [dto.StyleId], isOldDto: true, lastUpdateTimeUri: lastStyleUpdateTimeUri,
-                    companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, afterCreate: null);
-                await UpsertDtos<StyleDto, Style>(tableName, dto => [dto.StyleId], isOldDto: true, styleDtos);
+                var styleDtos = await SyncEntityAsync<StyleDto, Style>("Styles", "lastStyleId", null, dto => [dto.StyleId], autoIdentity: true, lastUpdateTimeUri: lastStyleUpdateTimeUri,
+                    companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
+                await UpsertDtos<StyleDto, Style>(tableName, dto => [dto.StyleId], useIdentityInsert: true, styleDtos);
 
                 var lastStyleBarcodeUpdateTime = _context.StyleBarcodes.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastStyleBarcodeUpdateUri = Uri.EscapeDataString(lastStyleBarcodeUpdateTime.ToString("o"));
 
                 // Barcodes are keyed by the barcode string itself, not by a numeric id.
-                var styleBarcodeDtos = await SyncEntityAsync<StyleBarcodeDto, StyleBarcode>("StyleBarcodes", "lastStyleBarcode", modify: null, dto => [dto.Barcode], isOldDto: false,
-                    lastUpdateTimeUri: lastStyleBarcodeUpdateUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, afterCreate: null);
-                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, dto => [dto.Barcode], isOldDto: true, styleBarcodeDtos);
+                var styleBarcodeDtos = await SyncEntityAsync<StyleBarcodeDto, StyleBarcode>("StyleBarcodes", "lastStyleBarcode", lastEntityValue: null, dto => [dto.Barcode], autoIdentity: false,
+                    lastUpdateTimeUri: lastStyleBarcodeUpdateUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
+                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, dto => [dto.Barcode], useIdentityInsert: true, styleBarcodeDtos);
 
             }
             catch (Exception ex)

@@ -4,9 +4,6 @@ using Entities.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Models;
-using Sync.In;
-using Sync.Out;
-using Sync.Utils;
 using System.Net.Http.Json;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
@@ -248,19 +245,19 @@ namespace SyncClient
                 var distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
 
                 var productImages = await SyncEntityAsync<ProductImageDto, ProductImage>(
-                    action: "ProductImages",
-                    idName: "lastProductImageId",
-                    idValue: null,
+                    tableName: "ProductImages",
+                    lastEntityKey: "lastProductImageId",
+                    lastEntityValue: null,
                     getKey: dto => new object[] { dto.ProductImageId },
-                    useUpsert: true,
-                    setupPath: lastModifyTimeEncoded,
-                    chunkSize: 0,
+                    autoIdentity: true,
+                    lastUpdateTimeUri: lastModifyTimeEncoded,
+                    companyId: 0,
                     distributionStoreClusterId: distributionStoreClusterId);
 
                 // Icons are set only after the new images are stored. Stale images are removed
                 // last, so an icon may point at an image that is then deleted.
                 await UpsertDtos<ProductImageDto, ProductImage>("ProductImages", dto => new object[] { dto.ProductImageId }, true, productImages);
-                await SetProductsImageIcons();
+                await ProductsImageIcons();
                 await DeleteProductImagesNotFoundInHQ();
             }
             catch (Exception ex)

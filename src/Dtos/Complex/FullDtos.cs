@@ -1,0 +1,72 @@
+namespace Dtos.Dtos.Complex
+{
+    // Nested answers that arrive in one request and are split into their tables.
+
+    /// <summary>
+    /// A product of a producer line with its styles and their barcodes.
+    /// </summary>
+    public class FullProductDto
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string? ExternalCode { get; set; }
+        public string? Name { get; set; }
+        public DateTime? ModifyTime { get; set; }
+        public List<FullStyleDto>? Styles { get; set; }
+    }
+
+    public class FullStyleDto
+    {
+        public int StyleId { get; set; }
+        public string? ProductId { get; set; }
+        public string? ExternalCode { get; set; }
+        public int StyleCode { get; set; }
+        public int? SizeId { get; set; }
+        public int? ColorId { get; set; }
+        public DateTime? ModifyTime { get; set; }
+        public List<StyleBarcodeDto>? StyleBarcodes { get; set; }
+    }
+
+    /// <summary>
+    /// Every product attribute list; a list head office leaves out is null.
+    /// </summary>
+    public class FullProductAttributesDto
+    {
+        public List<BarcodeTypeDto>? BarcodeTypes { get; set; }
+        public List<VatDto>? Vats { get; set; }
+        public List<ProducerDto>? Producers { get; set; }
+        public List<ProducerLineDto>? ProducerLines { get; set; }
+        public List<SizeClassDto>? SizeClasses { get; set; }
+        public List<SizeDto>? Sizes { get; set; }
+        public List<ProductFamilyDto>? ProductFamilies { get; set; }
+        public List<ProductSubfamilyDto>? ProductSubfamilies { get; set; }
+        public List<ProductTypeDto>? ProductTypes { get; set; }
+        public List<SeasonalityDto>? Seasonalities { get; set; }
+        public List<SeasonDto>? Seasons { get; set; }
+        public List<ColorGroupDto>? ColorGroups { get; set; }
+        public List<ColorDto>? Colors { get; set; }
+        public List<StyleAttributeDto>? StyleAttributes { get; set; }
+        public List<LinkageDto>? Linkages { get; set; }
+        public List<ProductGroupDto>? ProductGroups { get; set; }
+        public List<MaterialDto>? Materials { get; set; }
+        public List<ThemeDto>? Themes { get; set; }
+        public List<EventDto>? Events { get; set; }
+        public List<CompositionDto>? Compositions { get; set; }
+        public List<OriginCountryDto>? OriginCountries { get; set; }
+        public List<CustomsCodeDto>? CustomsCodes { get; set; }
+        public List<ZoneDto>? Zones { get; set; }
+        public List<UnitsOfMeasureDto>? UnitsOfMeasures { get; set; }
+        public List<FeatureDto>? Features { get; set; }
+        public List<FeatureValueDto>? FeatureValues { get; set; }
+        public List<ProductAttributes0Dto>? ProductAttributes0 { get; set; }
+        public List<ProductAttributes1Dto>? ProductAttributes1 { get; set; }
+        public List<ProductAttributes2Dto>? ProductAttributes2 { get; set; }
+        public List<ProductAttributes3Dto>? ProductAttributes3 { get; set; }
+        public List<ProductAttributes4Dto>? ProductAttributes4 { get; set; }
+        public List<ProductAttributes5Dto>? ProductAttributes5 { get; set; }
+        public List<ProductAttributes6Dto>? ProductAttributes6 { get; set; }
+        public List<ProductAttributes7Dto>? ProductAttributes7 { get; set; }
+        public List<ProductAttributes8Dto>? ProductAttributes8 { get; set; }
+        public List<ProductAttributes9Dto>? ProductAttributes9 { get; set; }
+        public List<CompanyDto>? Companies { get; set; }
+    }
+}
