@@ -259,6 +259,7 @@ namespace SyncClient
                     .Select(s => s.CompanyId)
                     .First();
 
+                tableName = "Products";
                 var downloadedProducts = await SyncEntityAsync<ProductDto, Product>("Products", "lastProductId", lastEntityValue: null, dto => [dto.ProductId],
                     autoIdentity: false, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
 
@@ -279,6 +280,7 @@ namespace SyncClient
                     // not linger locally.
                     await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
+                tableName = "ProductFeatures";
                 var productFeatureDtos = await SyncEntityAsync<ProductFeatureDto, ProductFeature>("ProductFeatures", "lastProductFeatureId", lastEntityValue: null, dto => [dto.ProductFeatureId], autoIdentity: true,
                     lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
                 await UpsertDtos<ProductFeatureDto, ProductFeature>(tableName, dto => [dto.ProductFeatureId], useIdentityInsert: true, productFeatureDtos);
@@ -289,6 +291,7 @@ namespace SyncClient
                     var placeholders = string.Join(",", chunk.Select((_, index) => "{" + index + "}"));
                     await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
+                tableName = "ProductSuppliers";
                 var productSupplerDtos = await SyncEntityAsync<ProductSupplierDto, ProductSupplier>("ProductSuppliers", "lastProductSupplierId", lastEntityValue: null, dto => [dto.ProductSupplierId],
                     autoIdentity: true, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
                 await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, dto => [dto.ProductSupplierId], useIdentityInsert: true, productSupplerDtos);
@@ -299,6 +302,7 @@ namespace SyncClient
                 var lastStyleUpdateTime = _context.Styles.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastStyleUpdateTimeUri = Uri.EscapeDataString(lastStyleUpdateTime.ToString("o"));
 
+                tableName = "Styles";
                 var styleDtos = await SyncEntityAsync<StyleDto, Style>("Styles", "lastStyleId", null, dto => [dto.StyleId], autoIdentity: true, lastUpdateTimeUri: lastStyleUpdateTimeUri,
                     companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
                 await UpsertDtos<StyleDto, Style>(tableName, dto => [dto.StyleId], useIdentityInsert: true, styleDtos);
@@ -307,6 +311,7 @@ namespace SyncClient
                 var lastStyleBarcodeUpdateUri = Uri.EscapeDataString(lastStyleBarcodeUpdateTime.ToString("o"));
 
                 // Barcodes are keyed by the barcode string itself, not by a numeric id.
+                tableName = "StyleBarcodes";
                 var styleBarcodeDtos = await SyncEntityAsync<StyleBarcodeDto, StyleBarcode>("StyleBarcodes", "lastStyleBarcode", lastEntityValue: null, dto => [dto.Barcode], autoIdentity: false,
                     lastUpdateTimeUri: lastStyleBarcodeUpdateUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
                 await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, dto => [dto.Barcode], useIdentityInsert: true, styleBarcodeDtos);

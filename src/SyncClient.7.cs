@@ -113,7 +113,7 @@ namespace SyncClient
                     dto.ItemTemplateDetails = null;
                 }
 
-                DeleteItemTemplatesNotFoundInHQ();
+                await DeleteItemTemplatesNotFoundInHQ();
                 // Row types are synced before templates and details are upserted.
                 await SyncIn<ItemTemplateRowTypeDto, ItemTemplateRowType>("ItemTemplateRowTypes", dto => [dto.RowType], false);
                 await ApplicationLogWriteLogPOS("SyncIn", "ItemTemplates", $"Upserting ItemTemplates", true);
@@ -131,11 +131,10 @@ namespace SyncClient
         }
 
         /// <summary>
-        /// Declared async void, so SyncInItemTemplates does not wait for it; the delete can still
-        /// be running while the upserts below use the same context, and its exceptions are handled
-        /// only by its own catch.
+        /// SyncInItemTemplates awaits it, so the delete is done before the upserts use the same
+        /// context; its exceptions are handled only by its own catch.
         /// </summary>
-        private async void DeleteItemTemplatesNotFoundInHQ()
+        private async Task DeleteItemTemplatesNotFoundInHQ()
         {
             try
             {
@@ -250,9 +249,6 @@ namespace SyncClient
                     if (response.IsSuccessStatusCode)
                     {
                         _logger.LogInformation($"ApplicationLog with id:{applicationLogDto.ApplicationLogId} synced out successfully");
-                        // Only the tracked entity is changed here; this method never calls
-                        // SaveChangesAsync, so the new TransferTime is stored only when a later
-                        // save on the same context runs.
                         applicationLog.TransferTime = DateTime.Now;
                     }
                     else
@@ -265,6 +261,10 @@ namespace SyncClient
                     _logger.LogError(e.Message);
                 }
             }
+
+            // One save for every log HQ accepted in this run.
+            await _context.SaveChangesAsync();
+            _context.ChangeTracker.Clear();
         }
 
         /// <summary>
