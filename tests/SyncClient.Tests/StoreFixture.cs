@@ -14,23 +14,23 @@ namespace SyncClient.Tests
     /// One store for one test: a temporary folder holding HQ's data and the store database, the
     /// HQ stand-in serving it on a free loopback port, and the program composed by Program.
     /// </summary>
-    public sealed class Store : IAsyncDisposable
+    public sealed class StoreFixture : IAsyncDisposable
     {
         private readonly WebApplication hq;
         public string Data { get; }
         public string Database { get; }
 
-        private Store(WebApplication hq, string data)
+        private StoreFixture(WebApplication hq, string data)
         {
             this.hq = hq;
             Data = data;
             Database = Path.Combine(data, "store.db");
         }
 
-        public static async Task<Store> StartAsync()
+        public static async Task<StoreFixture> StartAsync()
         {
             var data = Directory.CreateTempSubdirectory("sync-test-").FullName;
-            var store = new Store(await HqServer.StartAsync("http://127.0.0.1:0", data), data);
+            var store = new StoreFixture(await HqServer.StartAsync("http://127.0.0.1:0", data), data);
             store.Table("SyncStores", new { IsSyncInApplicationLogEnabled = true });
             return store;
         }
