@@ -198,7 +198,7 @@ public partial class SyncClient
                 .Where(x => x.TransferTime == null)
                 .Where(x => x.ReceivedState == null || x.ReceivedState == 1)
                 .Where(x => x.CreateStoreId == this.storeId || x.DeliveryStoreId == this.storeId)
-                .Where(x => x.CreateContact == null || x.CreateContact.TransferTime == null)
+                .Where(x => x.CreateContact == null || x.CreateContact.TransferTime != null)
                 .ToListAsync();
             _logger.LogInformation($"Found {workOrders.Count} Orders to be synced out.");
             foreach (Entities.Entities.Order order in workOrders)
@@ -249,7 +249,7 @@ public partial class SyncClient
             {
                 var productContainerDTO = _mapper.Map<Dtos.ProductContainerDto>(productContainer);
                 var json = JsonSerializer.Serialize(productContainerDTO, _jsonOptions);
-                var response = await client.PostAsJsonAsync("ProductContainers/InventoryProductContainers", productContainer, _jsonOptions);
+                var response = await client.PostAsJsonAsync("ProductContainers/InventoryProductContainers", productContainerDTO, _jsonOptions);
                 if (response.IsSuccessStatusCode)
                 {
                     _logger.LogInformation($"ProductContainer with ID {productContainer.ProductContainerId} synced out");

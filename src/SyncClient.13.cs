@@ -40,8 +40,7 @@ public partial class SyncClient
                 _logger.LogDebug(json);
                 switch (deliveryDocumentDto.DeleteTime)
                 {
-                    // This branch never sets TransferTime, so a document with a DeleteTime is
-                    // selected and sent as a delete again on every run.
+                    // A deleted document goes to HQ as a DELETE.
                     case not null:
                     {
                         var httpRequestMessage = new HttpRequestMessage
@@ -52,8 +51,11 @@ public partial class SyncClient
                         };
                         var httpResponseMessage = await client.SendAsync(httpRequestMessage);
                         if (httpResponseMessage.IsSuccessStatusCode)
+                        {
                             _logger.LogInformation(
                                 $"DeliveryDocument with id:{deliveryDocumentDto.DeliveryDocumentId}");
+                            deliveryDocument.TransferTime = DateTime.Now;
+                        }
                         else
                             _logger.LogError(httpResponseMessage.Content.ReadAsStringAsync().Result);
                         break;

@@ -119,7 +119,7 @@ namespace SyncClient
 			_logger.LogInformation("Starting SyncOutEntranceGoodsOrders");
 
 			// Supplier orders are selected by a non-null source supplier and a null transfer time;
-			// only receive time is set on success, so transfer time stays null.
+			// an accepted order gets its receive and transfer times, so it is not posted again.
 			List<Entities.Entities.EntranceGood> entities = await _context.EntranceGoods.Include(x=>x.EntranceGoodsOrderDetails).ThenInclude(egod=> egod.Movements).Where(x => x.CertifyTime != null).Where(x => x.TransferTime == null).Where(x => x.StoreId == storeId).Where(x => x.SourceSupplierId!=null).ToListAsync();
 			_logger.LogInformation($"Found {entities.Count} entrance goods orders to be synced out.");
 			foreach (EntranceGood entity in entities)
@@ -134,9 +134,8 @@ namespace SyncClient
 					if (response.IsSuccessStatusCode)
 					{
 						_logger.LogInformation($"EntranceGoodOrders with id:{dto.EntranceGoodsId} successfully synced");
-						// Transfer time is never set here, so the query keeps returning this order
-						// and it is posted again on every run.
 						entity.ReceiveTime = serverTime;
+						entity.TransferTime = DateTime.Now;
 
 					}
 					else
