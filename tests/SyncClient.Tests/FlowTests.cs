@@ -1,0 +1,237 @@
+using Entities.Entities;
+using Microsoft.EntityFrameworkCore;
+
+namespace SyncClient.Tests
+{
+    public class FlowTests
+    {
+        private const string OpenDepositOfStyle11 = "EXEC spOpenDeposit @EntryTypeModel=9, @StoreId=1, @DepositId=0, @ColorId=1, @SizeClassId=1, @StyleCode=11, @Quantity=";
+
+        /// <summary>
+        /// Style 11 (style code 11) of product 0001, in size class 1 and color 1.
+        /// </summary>
+        private static object[] Style11() =>
+            [new Size { SizeId = 1, SizeClassId = 1 }, new Color { ColorId = 1 }, new Style { StyleId = 11, StyleCode = 11, ProductId = "0001", SizeId = 1, ColorId = 1 }];
+
+        private static long ActiveContact(StoreFixture store)
+        {
+            using var db = store.Db();
+            var table = db.Database.SqlQueryRaw<string>("SELECT name AS Value FROM sqlite_master WHERE name LIKE '%ActiveContact'").Single();
+            return db.Database.SqlQueryRaw<long>($"SELECT ActiveContact AS Value FROM [{table}]").Single();
+        }
+
+        [Fact]
+        public async Task ContactsFlowUpsertsDirectContactsAndMovesTheActiveContactCounter()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Store", new[] { new { StoreId = 7 } });
+            store.Table("Contacts", new[] { new { ContactId = 1, CompanyId = 2, IsFinal = true }, new { ContactId = 3, CompanyId = 2, IsFinal = true } });
+            store.Seed(new Contact { ContactId = 1, CompanyId = 1, IsFinal = true }, new Contact { ContactId = 2, BussinessPartner = true });
+
+            var log = await store.RunAsync("ContactsFlow");
+            await store.RunAsync("ContactsFlow");
+
+            using var db = store.Db();
+            Assert.Equal([(1, 2), (2, null), (3, 2)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId)));
+            Assert.Equal(2, ActiveContact(store));
+            Assert.Contains("EXEC spGetContactTables @masterDbName=Master, @masterAlternativeAddressesName=AlternativeAddresses, @masterContactClusterDetailName=ContactClusterDetails", log);
+        }
+
+        [Fact]
+        public async Task ContactsGeneralFlowReservesDocumentIdsAndSetsTheActiveContact()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Store", new[] { new { StoreId = 7 } });
+            store.Table("Contacts", new[] { new { ContactId = 5, CompanyId = 2 }, new { ContactId = 6, CompanyId = 2 } });
+
+            var log = await store.RunAsync("ContactsGeneralFlow");
+
+            using var db = store.Db();
+            Assert.Equal([5, 6], db.Contacts.Select(c => c.ContactId).Order());
+            Assert.Equal(5, ActiveContact(store));
+            Assert.Equal(2, log.Split("EXEC spSetupUpdateNewDocumentIds @DocumentIds=" + Environment.NewLine).Length - 1);
+        }
+
+        [Fact]
+        public async Task AFlowStopsWhenHqListsNoStore()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Store", Array.Empty<object>());
+            store.Table("Contacts", new[] { new { ContactId = 5, CompanyId = 2 } });
+
+            await store.RunAsync("ContactsFlow");
+            await store.RunAsync("ContactsGeneralFlow");
+
+            using var db = store.Db();
+            Assert.Empty(db.Contacts);
+        }
+
+        [Fact]
+        public async Task AlternativeAddressesFlowReplacesFinalContactsAddressesAndClearsOrders()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Contact", new[] { new { ContactId = 1, CompanyId = 1 } });
+            store.Table("AlternativeAddresses", new[] { new { AlternativeAddressId = 10, ContactId = 1 }, new { AlternativeAddressId = 12, ContactId = 9 } });
+            store.Seed(new Contact { ContactId = 1, CompanyId = 1, IsFinal = true }, new Contact { ContactId = 2, CompanyId = 1 },
+                new AlternativeAddress { AlternativeAddressesId = 1, ContactId = 1 }, new AlternativeAddress { AlternativeAddressesId = 2, ContactId = 2 },
+                new Order { OrderId = 7, ContactId = 1, AlternativeAddressesId = 1 });
+
+            await store.RunAsync("AlternativeAddressesFlow");
+
+            using var db = store.Db();
+            Assert.Equal([2, 10], db.AlternativeAddresses.Select(a => a.AlternativeAddressesId).Order());
+            Assert.Null(db.Orders.Single().AlternativeAddressesId);
+        }
+
+        [Fact]
+        public async Task ReceiptsFlowOpensTheDayAndReplacesTheReceipts()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Receipts", new[] { new { ReceiptId = 5, StoreId = 7, ReceiptPayments = new[] { new { ReceiptPaymentId = 50, ReceiptId = 5 } } } });
+            store.Seed(new Receipt { ReceiptId = 1 }, new StoreDayClose { StoreDayCloseId = 1, ProcessTran = true, PosFiscalInvoice = 9 });
+
+            var log = await store.RunAsync("ReceiptsFlow", "--ApplicationSettings:StoreId=7", "--ApplicationSettings:StoreSetupId=3");
+
+            using var db = store.Db();
+            var receipt = db.Receipts.Include(r => r.ReceiptPayments).Single();
+            Assert.Equal((5, 50, true), (receipt.ReceiptId, receipt.ReceiptPayments.Single().ReceiptPaymentId, receipt.IsSynchronized));
+            Assert.NotNull(receipt.SyncDateTime);
+            var close = db.StoreDayCloses.Single();
+            Assert.Equal((true, false, 0), (close.TranServerLocalNullTypetax1, close.ProcessTran, close.PosFiscalInvoice));
+            Assert.Contains("EXEC spapsCreateStoreOpenCashRegisterDay @StoreId=7, @StoreSetupId=3", log);
+        }
+
+        [Theory]
+        [InlineData("ProductsFlow", true)]
+        [InlineData("ProductsPackFlow", false)]
+        public async Task AProductsFlowReplacesTheProductsHqSends(string flow, bool stamped)
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Products", new[] { new { ProductId = "0001", Name = "Remote" }, new { ProductId = "0009", Name = "New" } });
+            store.Seed(new Product { ProductId = "0001", Name = "Local" }, new Product { ProductId = "0002", Name = "Kept" });
+
+            var log = await store.RunAsync(flow);
+
+            using var db = store.Db();
+            Assert.Equal([("0001", "Remote"), ("0002", "Kept"), ("0009", "New")], db.Products.OrderBy(p => p.ProductId).AsEnumerable().Select(p => (p.ProductId, p.Name)));
+            Assert.Equal(stamped, db.Products.Find("0009")!.IsSynchronized);
+            Assert.Contains("EXEC spDeleteProducts @Values='0001'", log);
+        }
+
+        [Fact]
+        public async Task ProductsFlowKeepsTheLocalProductsWhenHqSendsNone()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Products", Array.Empty<object>());
+            store.Seed(new Product { ProductId = "0001" });
+
+            var log = await store.RunAsync("ProductsFlow");
+
+            using var db = store.Db();
+            Assert.Single(db.Products);
+            Assert.DoesNotContain("spDeleteProducts", log);
+        }
+
+        [Fact]
+        public async Task OrdersFlowReplacesRecentFinalCustomerOrdersAndTakesStockForNewOnes()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Contact", new[] { new { ContactId = 1, CompanyId = 1 } });
+            store.Table("Orders", new object[]
+            {
+                new { OrderId = 1, ContactId = 1, IsFinalCustomer = true, OrderDate = DateTime.Now, OrderDetails = new[] { new { OrderDetailId = 1, OrderId = 1, StyleId = 11, Quantity = 2 } } },
+                new { OrderId = 2, IsFinalCustomer = false, OrderDate = DateTime.Now.AddMonths(-3) },
+                new { OrderId = 3, IsFinalCustomer = false, OrderDate = DateTime.Now.AddDays(-10), ReceivedState = 1 },
+            });
+            store.Seed([new Contact { ContactId = 1, CompanyId = 1, IsFinal = true },
+                new Order { OrderId = 8, ContactId = 1, IsFinalCustomer = true, OrderDate = DateTime.Now.AddDays(-2) },
+                new Order { OrderId = 3, IsFinalCustomer = false }, .. Style11()]);
+
+            var log = await store.RunAsync("OrdersFlow");
+
+            using var db = store.Db();
+            Assert.Equal([1, 3], db.Orders.Select(o => o.OrderId).Order());
+            Assert.Equal(1, db.Orders.Find(3)!.ReceivedState);
+            Assert.Equal(2, db.OrderDetails.Single().Quantity);
+            Assert.Contains("EXEC spOneOrAllDetails @OrderId=1, @OneOrAllDetails=True", log);
+            Assert.Contains("EXEC spRearrangeDetails @OrderId=1", log);
+            Assert.Contains(OpenDepositOfStyle11 + "2, @Year=", log);
+        }
+
+        [Fact]
+        public async Task IventoryMovementsFlowUpdatesKnownMovementsAndTakesStockForNewOnes()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("Movements", new[] { 1, 2 }.Select(id => new { MovementId = id, StoreId = 7, ProductId = "0001", ColorId = 1, SizeClassId = 1, Quantity = 3 + id, UseCost = false, VatCost = true }));
+            store.Seed(new Movement { MovementId = 1, Quantity = 1 });
+
+            var log = await store.RunAsync("IventoryMovementsFlow");
+
+            using var db = store.Db();
+            Assert.Equal([4m, 5m], db.Movements.OrderBy(m => m.MovementId).AsEnumerable().Select(m => m.Quantity!.Value));
+            Assert.Contains("EXEC spOpenDeposit @EntryTypeModel=9, @StoreId=7, @DepositId=0, @StyleCode=0001, @ColorId=1, @SizecId=1, @Quantity=5,", log);
+            Assert.DoesNotContain("@Quantity=4,", log);
+        }
+
+        [Fact]
+        public async Task BuyerPlanFlowAddsPlansAndNewPurchaseOrdersAndTakesTheirStock()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            Guid Id(int i) => new(i, 0, 0, new byte[8]);
+            store.Table("PurchaseOrders", new[] { new { PurchaseOrderGuid = Id(1), PurchaseOrderId = 1, StoreId = 7, BuyerPlanId = 3, BuyerPlan = new { BuyerPlanId = 3 },
+                PurchaseOrderProducts = new[] { new { PurchaseOrderProductGuid = Id(2), PurchaseOrderGuid = Id(1), PurchaseOrderStyles = new[] { new { PurchaseOrderStyleGuid = Id(3), PurchaseOrderProductGuid = Id(2), StyleId = 11, DispatchedQuantity = 4 } } } } } });
+            store.Seed([new PurchaseOrder { PurchaseOrderGuid = Id(9), PurchaseOrderId = 9, TransferDate = DateTime.Now.AddDays(-1) },
+                new PurchaseOrder { PurchaseOrderGuid = Id(8), PurchaseOrderId = 8, TransferDate = DateTime.Now.AddDays(-60) }, .. Style11()]);
+
+            var log = await store.RunAsync("BuyerPlanFlow");
+
+            using var db = store.Db();
+            Assert.Equal(3, db.BuyerPlans.Single().BuyerPlanId);
+            Assert.Equal([1, 8], db.PurchaseOrders.Select(p => p.PurchaseOrderId).Order());
+            Assert.Equal(Id(2), db.Set<PurchaseOrderStyle>().Single().PurchaseOrderProductGuid);
+            Assert.Contains(OpenDepositOfStyle11 + "4, @Year=", log);
+        }
+
+        [Fact]
+        public async Task StoreOrderFlowClearsPurchaseOrdersAndTakesTheDispatchedStock()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("StoreOrders", new[] { new { StoreOrderId = 1, StoreId = 7, PurchaseOrderId = 1, StyleOrderSizeProducts = new[] { new { StoreOrderDetailId = 1, StyleId = 11, DispatchedQuantity = 6 } } } });
+            store.Seed([new PurchaseOrder { PurchaseOrderGuid = Guid.NewGuid(), PurchaseOrderId = 9 }, .. Style11()]);
+
+            var log = await store.RunAsync("StoreOrderFlow");
+
+            using var db = store.Db();
+            Assert.Empty(db.PurchaseOrders);
+            Assert.Contains(OpenDepositOfStyle11 + "6, @Year=", log);
+        }
+
+        [Fact]
+        public async Task LabelsProductFlowReplacesTheLabelTemplates()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Table("ItemTemplates", new[] { new { ItemTemplateId = 1, Name = "Remote", ItemTemplateDetails = new[] { new { ItemTemplateDetailId = 1, ItemTemplateId = 1 } } } });
+            store.Seed(new ItemTemplate { ItemTemplateId = 1, Name = "Local" },
+                new ItemTemplate { ItemTemplateId = 2, ItemTemplateDetails = { new ItemTemplateDetail { ItemTemplateDetailId = 2 } } });
+
+            await store.RunAsync("LabelsProductFlow");
+
+            using var db = store.Db();
+            Assert.Equal("Remote", db.ItemTemplates.Single().Name);
+            Assert.Equal((1, 0), db.ItemTemplateDetails.AsEnumerable().Select(d => (d.ItemTemplateId, d.ItemTemplateDetailPrinting)).Single());
+        }
+
+        [Fact]
+        public async Task ProductsImageIconsCopiesEachImagesIconOntoItsProduct()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            store.Seed(new Product { ProductId = "0001" }, new Product { ProductId = "0002" }, new ProductImage { ProductImageId = 1, ProductId = "0001", ProductImageIcon = [7] });
+
+            await store.RunAsync("ProductsImageIcons");
+
+            using var db = store.Db();
+            Assert.Equal(new byte[] { 7 }, db.Products.Find("0001")!.ImageIcon);
+            Assert.Null(db.Products.Find("0002")!.ImageIcon);
+        }
+    }
+}
