@@ -17,7 +17,8 @@ namespace SyncClient.Tests
         {
             using var db = store.Db();
             var table = db.Database.SqlQueryRaw<string>("SELECT name AS Value FROM sqlite_master WHERE name LIKE '%ActiveContact'").Single();
-            return db.Database.SqlQueryRaw<long>($"SELECT ActiveContact AS Value FROM [{table}]").Single();
+            // The table is named only by its suffix here; its name is an identifier, not a value.
+            return db.Database.SqlQueryRaw<long>("SELECT ActiveContact AS Value FROM [" + table + "]").Single();
         }
 
         [Fact]

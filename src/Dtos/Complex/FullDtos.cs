@@ -5,24 +5,13 @@ namespace Dtos.Dtos.Complex
     /// <summary>
     /// A product of a producer line with its styles and their barcodes.
     /// </summary>
-    public class FullProductDto
+    public class FullProductDto : ProductDto
     {
-        public string ProductId { get; set; } = string.Empty;
-        public string? ExternalCode { get; set; }
-        public string? Name { get; set; }
-        public DateTime? ModifyTime { get; set; }
         public List<FullStyleDto>? Styles { get; set; }
     }
 
-    public class FullStyleDto
+    public class FullStyleDto : StyleDto
     {
-        public int StyleId { get; set; }
-        public string? ProductId { get; set; }
-        public string? ExternalCode { get; set; }
-        public int StyleCode { get; set; }
-        public int? SizeId { get; set; }
-        public int? ColorId { get; set; }
-        public DateTime? ModifyTime { get; set; }
         public List<StyleBarcodeDto>? StyleBarcodes { get; set; }
     }
 
