@@ -35,7 +35,7 @@ namespace SyncClient
         /// sends the rows that have no TransferTime. A failure to write is logged, not rethrown,
         /// so logging never stops a sync.
         /// </summary>
-        public async Task ApplicationLogWriteLogPOS(string process, string entity, string message, bool success)
+        private async Task ApplicationLogWriteLogPOS(string process, string entity, string message, bool success)
         {
             try
             {
