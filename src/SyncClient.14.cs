@@ -1,4 +1,3 @@
-using Dtos;
 using Entities.Entities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
