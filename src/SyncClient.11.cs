@@ -252,14 +252,15 @@ namespace SyncClient
 				{
 					var storeContact = await _context.Contacts.FindAsync(contact.ContactId);
 					// Existing rows are updated only when they are final or not a business
-					// partner. Every other remote contact goes through Add.
+					// partner; a contact the store doesn't have is added, and other existing
+					// rows are left as they are.
 					if (storeContact != null && (storeContact.IsFinal == true || storeContact.BussinessPartner==false))
 					{
 						// Actualizar contacto existente
 						_mapper.Map(contact, storeContact);
 						_context.Contacts.Update(storeContact);
 					}
-					else
+					else if (storeContact == null)
 					{
 						// Agregar nuevo contacto
 						storeContact = _mapper.Map<Contact>(contact);
@@ -970,7 +971,7 @@ namespace SyncClient
 							_mapper.Map(contact, storeContact);
 							_context.Contacts.Update(storeContact);
 						}
-						else
+						else if (storeContact == null)
 						{
 							// Agregar nuevo contacto
 							storeContact = _mapper.Map<Contact>(contact);

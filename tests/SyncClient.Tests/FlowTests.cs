@@ -26,14 +26,18 @@ namespace SyncClient.Tests
         {
             await using var store = await StoreFixture.StartAsync();
             store.Table("Store", new[] { new { StoreId = 7 } });
-            store.Table("Contacts", new[] { new { ContactId = 1, CompanyId = 2, IsFinal = true }, new { ContactId = 3, CompanyId = 2, IsFinal = true } });
+            // Contact 2, a business partner of the store, is listed but not updated.
+            void Contacts(int company) => store.Table("Contacts", new object[] { new { ContactId = 1, CompanyId = 2, IsFinal = true },
+                new { ContactId = 2, CompanyId = 2, BussinessPartner = true, IsFinal = false }, new { ContactId = 3, CompanyId = company, IsFinal = true } });
             store.Seed(new Contact { ContactId = 1, CompanyId = 1, IsFinal = true }, new Contact { ContactId = 2, BussinessPartner = true });
 
+            Contacts(2);
             var log = await store.RunAsync("ContactsFlow");
+            Contacts(4);
             await store.RunAsync("ContactsFlow");
 
             using var db = store.Db();
-            Assert.Equal([(1, 2), (2, null), (3, 2)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId)));
+            Assert.Equal([(1, 2), (2, null), (3, 4)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId)));
             Assert.Equal(2, ActiveContact(store));
             Assert.Contains("EXEC spGetContactTables @masterDbName=Master, @masterAlternativeAddressesName=AlternativeAddresses, @masterContactClusterDetailName=ContactClusterDetails", log);
         }
@@ -46,10 +50,14 @@ namespace SyncClient.Tests
             store.Table("Contacts", new[] { new { ContactId = 5, CompanyId = 2 }, new { ContactId = 6, CompanyId = 2 } });
 
             var log = await store.RunAsync("ContactsGeneralFlow");
+            Assert.Equal(5, ActiveContact(store));
+            // The second run leaves the non-final contacts it added as they are.
+            store.Table("Contacts", new[] { new { ContactId = 6, CompanyId = 3 }, new { ContactId = 5, CompanyId = 3 } });
+            await store.RunAsync("ContactsGeneralFlow");
 
             using var db = store.Db();
-            Assert.Equal([5, 6], db.Contacts.Select(c => c.ContactId).Order());
-            Assert.Equal(5, ActiveContact(store));
+            Assert.Equal([(5, 2), (6, 2)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId!.Value)));
+            Assert.Equal(6, ActiveContact(store));
             Assert.Equal(2, log.Split("EXEC spSetupUpdateNewDocumentIds @DocumentIds=" + Environment.NewLine).Length - 1);
         }
 
