@@ -632,10 +632,10 @@ namespace SyncClient
 							};
 
 							// Arguments are positional, so their order in this string decides
-							// which procedure parameter each value feeds. Here StyleCode comes
-							// before ColorId.
+							// which procedure parameter each value feeds: colour, size class and
+							// style, as in the other spOpenDeposit calls.
 							await _context.Database.ExecuteSqlRawAsync(
-								"EXECUTE [dbo].[spOpenDeposit] @EntryTypeModel, @StoreId, @DepositId, @StyleCode, @ColorId, @SizecId, @Quantity, @Year, @Month, @UseCost, @VatCost, @Installments, @DayClose, @MemoryCacheStock",
+								"EXECUTE [dbo].[spOpenDeposit] @EntryTypeModel, @StoreId, @DepositId, @ColorId, @SizecId, @StyleCode, @Quantity, @Year, @Month, @UseCost, @VatCost, @Installments, @DayClose, @MemoryCacheStock",
 								sqlParameters);
 						}
 					}

@@ -171,15 +171,16 @@ namespace SyncClient.Tests
         public async Task IventoryMovementsFlowUpdatesKnownMovementsAndTakesStockForNewOnes()
         {
             await using var store = await StoreFixture.StartAsync();
-            store.Table("Movements", new[] { 1, 2 }.Select(id => new { MovementId = id, StoreId = 7, ProductId = "0001", ColorId = 1, SizeClassId = 1, Quantity = 3 + id, UseCost = false, VatCost = true }));
+            store.Table("Movements", new[] { 1, 2 }.Select(id => new { MovementId = id, StoreId = 7, ProductId = "0006", ColorId = 4, SizeClassId = 2, Quantity = id == 1 ? 3m : -2.5m, UseCost = false, VatCost = true }));
             store.Seed(new Movement { MovementId = 1, Quantity = 1 });
 
             var log = await store.RunAsync("IventoryMovementsFlow");
 
             using var db = store.Db();
-            Assert.Equal([4m, 5m], db.Movements.OrderBy(m => m.MovementId).AsEnumerable().Select(m => m.Quantity!.Value));
-            Assert.Contains("EXEC spOpenDeposit @EntryTypeModel=9, @StoreId=7, @DepositId=0, @StyleCode=0001, @ColorId=1, @SizecId=1, @Quantity=5,", log);
-            Assert.DoesNotContain("@Quantity=4,", log);
+            Assert.Equal([3m, -2.5m], db.Movements.OrderBy(m => m.MovementId).AsEnumerable().Select(m => m.Quantity!.Value));
+            // Colour, size class and style, in the places the procedure takes them.
+            Assert.Contains("EXEC spOpenDeposit @EntryTypeModel=9, @StoreId=7, @DepositId=0, @ColorId=4, @SizecId=2, @StyleCode=0006, @Quantity=-2.5,", log);
+            Assert.DoesNotContain("@Quantity=3,", log);
         }
 
         [Fact]
