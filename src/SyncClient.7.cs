@@ -176,10 +176,10 @@ namespace SyncClient
                 var dtos = await GetBigDtos<ProductContainerDto, ProductContainer>(url);
                 CheckDtos(dtos, "ProductContainers");
 
-                // Every local ProductContainerDetail is removed, not only those of the containers
-                // in this batch; the containers are then upserted without the true flag used for
-                // purchase orders and item templates.
-                await DeleteProductContainerDetails();
+                // The details of the containers in this batch are removed, as they come again with
+                // them; the containers are then upserted without the true flag used for purchase
+                // orders and item templates.
+                await DeleteProductContainerDetails(dtos.Select(dto => dto.ProductContainerId).ToList());
                 await UpsertDtos<ProductContainerDto, ProductContainer>($"ProductContainers", dto => [dto.ProductContainerId], false, dtos);
             }
 
@@ -191,11 +191,11 @@ namespace SyncClient
 
         }
 
-        private async Task DeleteProductContainerDetails()
+        private async Task DeleteProductContainerDetails(List<int> productContainerIds)
         {
-            // All rows are loaded into memory and tracked before removal; the tracker is cleared
+            // The rows are loaded into memory and tracked before removal; the tracker is cleared
             // after saving so later upserts start from an empty context.
-            var productContainerDetails = _context.Set<ProductContainerDetail>().ToList();
+            var productContainerDetails = _context.Set<ProductContainerDetail>().Where(detail => productContainerIds.Contains(detail.ProductContainerId)).ToList();
             _context.RemoveRange(productContainerDetails);
             await _context.SaveChangesAsync();
             _context.ChangeTracker.Clear();

@@ -1,4 +1,5 @@
 using AutoMapper;
+using AutoMapper.Internal;
 using Dtos;
 using Dtos.Dtos.Complex;
 using Entities.Entities;
@@ -13,6 +14,10 @@ namespace SyncClient.Mappers
     {
         public MappingProfile()
         {
+            // A null icon or image stays null; AutoMapper would make it an empty array. Lists keep
+            // AutoMapper's default (null becomes empty).
+            this.Internal().ForAllPropertyMaps(map => map.DestinationType == typeof(byte[]), (map, member) => member.AllowNull());
+
             // Reference tables, received from head office.
             CreateMap<WarehouseTypeDto, WarehouseType>();
             CreateMap<BarcodeTypeDto, BarcodeType>();

@@ -245,6 +245,8 @@ namespace Models
             modelBuilder.Entity<DeliveryDocumentDetail>().HasMany(x => x.MovementEntranceGoodsDeliveryDetails).WithOne().HasForeignKey(x => x.EntranceGoodsDeliveryDetailId);
             modelBuilder.Entity<PurchaseOrder>().HasMany(x => x.PurchaseOrderProducts).WithOne().HasForeignKey(x => x.PurchaseOrderGuid);
             modelBuilder.Entity<PurchaseOrderProduct>().HasMany(x => x.PurchaseOrderStyles).WithOne().HasForeignKey(x => x.PurchaseOrderProductGuid);
+            // Head office's ids are stored as they come.
+            modelBuilder.Entity<ProductContainerDetail>().Property(x => x.ProductContainerDetailId).ValueGeneratedNever();
             // Carried from head office's store order for the stock update, not stored.
             modelBuilder.Entity<StoreOrder>().Ignore(x => x.StyleOrderSizeProducts);
         }

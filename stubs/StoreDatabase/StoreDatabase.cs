@@ -12,12 +12,12 @@ namespace Stubs.StoreDatabase
     public static class StoreDatabase
     {
         /// <summary>
-        /// Points the context at the SQLite file. Foreign keys are not enforced: the store's tables
-        /// are filled in the order head office sends them.
+        /// Points the context at the SQLite file. Foreign keys are enforced, with the cascades the
+        /// model declares, as the store's SQL Server enforces them.
         /// </summary>
         public static DbContextOptionsBuilder UseStoreDatabaseStandIn(this DbContextOptionsBuilder options, string path, ILoggerFactory loggerFactory)
         {
-            var connectionString = new SqliteConnectionStringBuilder { DataSource = path, ForeignKeys = false }.ToString();
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = path, ForeignKeys = true }.ToString();
             return options.UseSqlite(connectionString)
                 .AddInterceptors(new StandInInterceptor(loggerFactory.CreateLogger("StoreDatabase")));
         }

@@ -96,14 +96,21 @@ namespace SyncClient.Tests
         public async Task ReceiptsFlowOpensTheDayAndReplacesTheReceipts()
         {
             await using var store = await StoreFixture.StartAsync();
-            store.Table("Receipts", new[] { new { ReceiptId = 5, StoreId = 7, ReceiptPayments = new[] { new { ReceiptPaymentId = 50, ReceiptId = 5 } } } });
-            store.Seed(new Receipt { ReceiptId = 1 }, new StoreDayClose { StoreDayCloseId = 1, ProcessTran = true, PosFiscalInvoice = 9 });
+            string[] settings = ["--ApplicationSettings:StoreId=7", "--ApplicationSettings:StoreSetupId=3"];
+            void Receipts(params int[] discounts) => store.Table("Receipts", new[] { new { ReceiptId = 5, StoreId = 7,
+                ReceiptPayments = new[] { new { ReceiptPaymentId = 50, ReceiptId = 5 } }, ReceiptDiscounts = discounts.Select(id => new { ReceiptDiscountId = id, ReceiptId = 5 }) } });
+            store.Seed(new Receipt { ReceiptId = 1, ReceiptDiscounts = { new ReceiptDiscount { ReceiptDiscountId = 10 } } }, new StoreDayClose { StoreDayCloseId = 1, ProcessTran = true, PosFiscalInvoice = 9 });
 
-            var log = await store.RunAsync("ReceiptsFlow", "--ApplicationSettings:StoreId=7", "--ApplicationSettings:StoreSetupId=3");
+            Receipts();
+            var log = await store.RunAsync("ReceiptsFlow", settings);
+            // The receipts' payments and discounts go with them; HQ's come again.
+            Receipts(51);
+            await store.RunAsync("ReceiptsFlow", settings);
 
             using var db = store.Db();
             var receipt = db.Receipts.Include(r => r.ReceiptPayments).Single();
             Assert.Equal((5, 50, true), (receipt.ReceiptId, receipt.ReceiptPayments.Single().ReceiptPaymentId, receipt.IsSynchronized));
+            Assert.Equal(51, db.ReceiptDiscounts.Single().ReceiptDiscountId);
             Assert.NotNull(receipt.SyncDateTime);
             var close = db.StoreDayCloses.Single();
             Assert.Equal((true, false, 0), (close.TranServerLocalNullTypetax1, close.ProcessTran, close.PosFiscalInvoice));
@@ -116,7 +123,7 @@ namespace SyncClient.Tests
         public async Task AProductsFlowReplacesTheProductsHqSends(string flow, bool stamped)
         {
             await using var store = await StoreFixture.StartAsync();
-            store.Table("Products", new[] { new { ProductId = "0001", Name = "Remote" }, new { ProductId = "0009", Name = "New" } });
+            store.Table("Products", new[] { new { ProductId = "0001", Name = "Remote", ImageIcon = (byte[]?)null }, new { ProductId = "0009", Name = "New", ImageIcon = (byte[]?)null } });
             store.Seed(new Product { ProductId = "0001", Name = "Local" }, new Product { ProductId = "0002", Name = "Kept" });
 
             var log = await store.RunAsync(flow);
@@ -124,6 +131,7 @@ namespace SyncClient.Tests
             using var db = store.Db();
             Assert.Equal([("0001", "Remote"), ("0002", "Kept"), ("0009", "New")], db.Products.OrderBy(p => p.ProductId).AsEnumerable().Select(p => (p.ProductId, p.Name)));
             Assert.Equal(stamped, db.Products.Find("0009")!.IsSynchronized);
+            Assert.Null(db.Products.Find("0009")!.ImageIcon);
             Assert.Contains("EXEC spDeleteProducts @Values='0001'", log);
         }
 

@@ -165,12 +165,18 @@ namespace SyncClient.Tests
             store.Table("ItemTemplates", Rows(2, i => new { ItemTemplateId = i, ModifyTime = time, ItemTemplateDetails = new[] { new { ItemTemplateDetailId = i, ItemTemplateId = i } } }));
             store.Table("ItemTemplates/Ids", new[] { 1, 2 });
             store.Table("ItemTemplateRowTypes", Rows(2, i => new { RowType = i }));
-            store.Table("ProductContainers", new[] { new { ProductContainerId = 1, ModifyTime = time, ProductContainerDetails = new[] { new { ProductContainerDetailId = 1, ProductContainerId = 1 } } } });
+            void Containers(DateTime changed, int detail) => store.Table("ProductContainers", new[] { (Id: 1, Time: time, Detail: 1), (Id: 2, Time: changed, Detail: detail) }.Select(c =>
+                new { ProductContainerId = c.Id, ModifyTime = c.Time, ProductContainerDetails = new[] { new { ProductContainerDetailId = c.Detail, ProductContainerId = c.Id } } }));
+            Containers(time, 2);
             store.Table("StoreVisitors", Rows(2, i => new { StoreVisitorId = i, ModifyTime = time }));
             store.Table("Movements/ExternalMovements", new[] { new { MovementId = 4, ModifyTime = time.AddDays(1) } });
             // A template HQ no longer has.
             store.Seed(new ItemTemplate { ItemTemplateId = 9, ItemTemplateDetails = { new ItemTemplateDetail { ItemTemplateDetailId = 9 } } });
 
+            await store.RunAsync("StartSyncInSS");
+            // HQ changes container 2; container 1 keeps its details, and the next step still saves.
+            Containers(time.AddDays(1), 3);
+            store.Table("StoreVisitors", Rows(3, i => new { StoreVisitorId = i, ModifyTime = time.AddDays(1) }));
             await store.RunAsync("StartSyncInSS");
 
             using var db = store.Db();
@@ -190,8 +196,8 @@ namespace SyncClient.Tests
             Assert.Equal([1, 2], db.ItemTemplates.OrderBy(t => t.ItemTemplateId).Select(t => t.ItemTemplateId));
             Assert.Equal([1, 2], db.ItemTemplateDetails.OrderBy(t => t.ItemTemplateId).Select(t => t.ItemTemplateId!.Value));
             Assert.Equal(2, db.Set<ItemTemplateRowType>().Count());
-            Assert.Equal(1, db.Set<ProductContainerDetail>().Count());
-            Assert.Equal(2, db.StoreVisitors.Count());
+            Assert.Equal([(1, 1), (2, 3)], db.Set<ProductContainerDetail>().OrderBy(d => d.ProductContainerId).AsEnumerable().Select(d => (d.ProductContainerId, d.ProductContainerDetailId)));
+            Assert.Equal(3, db.StoreVisitors.Count());
             Assert.Equal(1, db.TableUpdates.Count(t => t.TableName == "alternativeaddresses"));
         }
 
