@@ -676,7 +676,8 @@ namespace SyncClient
 								.AsNoTracking() // Prevent tracking conflicts
 								.FirstOrDefaultAsync(s => s.BuyerPlanId == bpurchaseDto.BuyerPlanId);
 
-							if (existingBuyerPlan == null)
+							// A plan added for an earlier order of this list is added once.
+							if (existingBuyerPlan == null && _context.BuyerPlans.Local.All(plan => plan.BuyerPlanId != bpurchaseDto.BuyerPlanId))
 							{
 								_context.BuyerPlans.Add(_mapper.Map<BuyerPlan>(bpurchaseDto.BuyerPlan));
 							}
@@ -689,12 +690,15 @@ namespace SyncClient
 
 				if (purchaseOrders.Any())
 				{
-					// Only purchase orders with a transfer date in the last 30 days are removed.
+					// Only purchase orders with a transfer date in the last 30 days are removed,
+					// with their products and styles; the removal is saved here, so those that HQ
+					// still lists are added again below as HQ sends them.
 					var toDelete = await _context.PurchaseOrders
 						.Where(p => p.TransferDate > synctime.AddDays(-30))
 						.ToListAsync();
 
 					_context.PurchaseOrders.RemoveRange(toDelete);
+					await _context.SaveChangesAsync();
 				}
 
 				foreach (var purchaseDto in purchaseDtos)

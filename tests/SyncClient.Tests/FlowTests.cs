@@ -196,17 +196,21 @@ namespace SyncClient.Tests
         {
             await using var store = await StoreFixture.StartAsync();
             Guid Id(int i) => new(i, 0, 0, new byte[8]);
-            store.Table("PurchaseOrders", new[] { new { PurchaseOrderGuid = Id(1), PurchaseOrderId = 1, StoreId = 7, BuyerPlanId = 3, BuyerPlan = new { BuyerPlanId = 3 },
-                PurchaseOrderProducts = new[] { new { PurchaseOrderProductGuid = Id(2), PurchaseOrderGuid = Id(1), PurchaseOrderStyles = new[] { new { PurchaseOrderStyleGuid = Id(3), PurchaseOrderProductGuid = Id(2), StyleId = 11, DispatchedQuantity = 4 } } } } } });
+            // Orders 1 and 2 of one new plan; order 2, transferred yesterday, is replaced on each run.
+            object Order(int i, int quantity, DateTime? transferred) => new { PurchaseOrderGuid = Id(i), PurchaseOrderId = i, StoreId = 7, BuyerPlanId = 3, BuyerPlan = new { BuyerPlanId = 3 }, TransferDate = transferred,
+                PurchaseOrderProducts = new[] { new { PurchaseOrderProductGuid = Id(10 + i), PurchaseOrderGuid = Id(i), PurchaseOrderStyles = new[] { new { PurchaseOrderStyleGuid = Id(20 + i), PurchaseOrderProductGuid = Id(10 + i), StyleId = 11, DispatchedQuantity = quantity } } } } };
+            store.Table("PurchaseOrders", new[] { Order(1, 4, null), Order(2, 1, DateTime.Now.AddDays(-1)) });
             store.Seed([new PurchaseOrder { PurchaseOrderGuid = Id(9), PurchaseOrderId = 9, TransferDate = DateTime.Now.AddDays(-1) },
                 new PurchaseOrder { PurchaseOrderGuid = Id(8), PurchaseOrderId = 8, TransferDate = DateTime.Now.AddDays(-60) }, .. Style11()]);
 
             var log = await store.RunAsync("BuyerPlanFlow");
+            store.Table("PurchaseOrders", new[] { Order(1, 4, null), Order(2, 6, DateTime.Now.AddDays(-1)) });
+            await store.RunAsync("BuyerPlanFlow");
 
             using var db = store.Db();
             Assert.Equal(3, db.BuyerPlans.Single().BuyerPlanId);
-            Assert.Equal([1, 8], db.PurchaseOrders.Select(p => p.PurchaseOrderId).Order());
-            Assert.Equal(Id(2), db.Set<PurchaseOrderStyle>().Single().PurchaseOrderProductGuid);
+            Assert.Equal([1, 2, 8], db.PurchaseOrders.Select(p => p.PurchaseOrderId).Order());
+            Assert.Equal([(Id(11), 4m), (Id(12), 6m)], db.Set<PurchaseOrderStyle>().OrderBy(s => s.DispatchedQuantity).AsEnumerable().Select(s => (s.PurchaseOrderProductGuid, s.DispatchedQuantity!.Value)));
             Assert.Contains(OpenDepositOfStyle11 + "4, @Year=", log);
         }
 
