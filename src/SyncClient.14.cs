@@ -30,14 +30,20 @@ namespace SyncClient
         }
 
         /// <summary>
-        /// Adds one ApplicationLogs row for this store and cash register; SyncOutApplicationLogHQR
-        /// sends the rows that have no TransferTime. A failure to write is logged, not rethrown,
-        /// so logging never stops a sync.
+        /// Adds one ApplicationLogs row for this store and cash register and saves it;
+        /// SyncOutApplicationLogHQR sends the rows that have no TransferTime. A failure's row
+        /// (success false) first drops the unsaved changes of the step that failed, so they are
+        /// neither saved with the row nor by a later step. A failure to write is logged, not
+        /// rethrown, so logging never stops a sync.
         /// </summary>
         private async Task ApplicationLogWriteLogPOS(string process, string entity, string message, bool success)
         {
             try
             {
+                if (!success)
+                {
+                    _context.ChangeTracker.Clear();
+                }
                 _context.ApplicationLogs.Add(new ApplicationLog
                 {
                     StoreId = storeId,

@@ -117,6 +117,22 @@ namespace SyncClient.Tests
             Assert.Contains("EXEC spapsCreateStoreOpenCashRegisterDay @StoreId=7, @StoreSetupId=3", log);
         }
 
+        [Fact]
+        public async Task AFlowThatFailsInItsSaveLogsTheFailureAndKeepsNoneOfItsChanges()
+        {
+            await using var store = await StoreFixture.StartAsync();
+            // The receipt's movement names a delivery detail the store doesn't have: the save is refused.
+            store.Table("Receipts", new[] { new { ReceiptId = 5, Movements = new[] { new { MovementId = 1, ReceiptId = 5, DeliveryDocumentDetailsId = 99 } } } });
+            store.Seed(new StoreDayClose { StoreDayCloseId = 1, ProcessTran = true });
+
+            await store.RunAsync("ReceiptsFlow");
+
+            using var db = store.Db();
+            Assert.Empty(db.Receipts);
+            Assert.True(db.StoreDayCloses.Single().ProcessTran);
+            Assert.False(db.ApplicationLogs.Single().Success);
+        }
+
         [Theory]
         [InlineData("ProductsFlow", true)]
         [InlineData("ProductsPackFlow", false)]
