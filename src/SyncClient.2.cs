@@ -94,6 +94,14 @@ namespace SyncClient
                     dto => new object[] { dto.ReturnProductReasonId });
 
 
+                // Utilizada en CountryVat
+                await SyncUpdatedTable<SizeClassDto, SizeClass>("SizeClasses",
+                    dto => new object[] { dto.SizeClassId });
+
+                // Utilizada en ProducerLine
+                await SyncUpdatedTable<SizeDto, Size>("Sizes",
+                    dto => new object[] { dto.SizeId });
+
                 await SyncUpdatedTable<ProducerTypeDto, ProducerType>("ProducerTypes",
                     dto => new object[] { dto.ProducerTypeId });
 
@@ -107,14 +115,6 @@ namespace SyncClient
 
                 await SyncUpdatedTable<CountryVatDto, CountryVat>("CountryVats",
                     dto => new object[] { dto.CountryVatId });
-
-                // Utilizada en CountryVat
-                await SyncUpdatedTable<SizeClassDto, SizeClass>("SizeClasses",
-                    dto => new object[] { dto.SizeClassId });
-
-                // Utilizada en ProducerLine
-                await SyncUpdatedTable<SizeDto, Size>("Sizes",
-                    dto => new object[] { dto.SizeId });
 
                 await SyncUpdatedTable<ProductFamilyDto, ProductFamily>("ProductFamilies",
                     dto => new object[] { dto.ProductFamilyId });

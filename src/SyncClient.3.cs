@@ -275,10 +275,10 @@ namespace SyncClient
                 {
                     var chunk = productIds.Skip(i).Take(chunkSize).ToList();
                     var placeholders = string.Join(",", chunk.Select((_, index) => "{" + index + "}"));
-                    // Supplier links for downloaded products are cleared before the fresh
-                    // ProductSuppliers download is inserted, so suppliers removed on the server do
-                    // not linger locally.
-                    await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
+                    // Features of downloaded products are cleared before the fresh ProductFeatures
+                    // download is inserted, so features removed on the server do not linger
+                    // locally; the suppliers are cleared the same way below.
+                    await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductFeatures WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
                 tableName = "ProductFeatures";
                 var productFeatureDtos = await SyncEntityAsync<ProductFeatureDto, ProductFeature>("ProductFeatures", "lastProductFeatureId", lastEntityValue: null, dto => [dto.ProductFeatureId], autoIdentity: true,
@@ -314,7 +314,7 @@ namespace SyncClient
                 tableName = "StyleBarcodes";
                 var styleBarcodeDtos = await SyncEntityAsync<StyleBarcodeDto, StyleBarcode>("StyleBarcodes", "lastStyleBarcode", lastEntityValue: null, dto => [dto.Barcode], autoIdentity: false,
                     lastUpdateTimeUri: lastStyleBarcodeUpdateUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
-                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, dto => [dto.Barcode], useIdentityInsert: true, styleBarcodeDtos);
+                await UpsertDtos<StyleBarcodeDto, StyleBarcode>(tableName, dto => [dto.Barcode], useIdentityInsert: false, styleBarcodeDtos);
 
             }
             catch (Exception ex)

@@ -52,6 +52,9 @@ namespace SyncClient
                     await _context.SaveChangesAsync();
                 }
 
+                // Changes made at the server while the lines below are synced are asked for again
+                // on the next run.
+                var syncStartTime = DateTime.Now;
                 foreach (var producerLine in producerLines)
                 {
                     var queryParams2 = new List<KeyValuePair<string, string>>
@@ -141,10 +144,10 @@ namespace SyncClient
                     );
                 }
 
-                // The stored timestamp is taken only after every producer line has been synced, so
-                // one failure leaves it unchanged and the next run re-requests everything changed
-                // since the previous successful run.
-                it.Timestamp = DateTime.Now;
+                // The stored timestamp is the start of this sync, written only after every producer
+                // line has been synced, so one failure leaves it unchanged and the next run
+                // re-requests everything changed since the previous successful run.
+                it.Timestamp = syncStartTime;
                 it.LastExecutionNumber += 1;
                 it.LastExecutionTime = DateTime.Now;
 
@@ -212,17 +215,6 @@ namespace SyncClient
                         );
                     }
 
-                    if (allFullProductAttributesDto.ProducerLines != null)
-                    {
-                        await UpsertDtos<ProducerLineDto, ProducerLine>
-                        (
-                            "ProducerLines",
-                            dto => new object[] { dto.ProducerLineId },
-                            true,
-                                allFullProductAttributesDto.ProducerLines
-                        );
-                    }
-
                     if (allFullProductAttributesDto.SizeClasses != null)
                     {
                         await UpsertDtos<SizeClassDto, SizeClass>
@@ -243,6 +235,17 @@ namespace SyncClient
                             dto => new object[] { dto.SizeId },
                             true,
                                 allFullProductAttributesDto.Sizes
+                        );
+                    }
+
+                    if (allFullProductAttributesDto.ProducerLines != null)
+                    {
+                        await UpsertDtos<ProducerLineDto, ProducerLine>
+                        (
+                            "ProducerLines",
+                            dto => new object[] { dto.ProducerLineId },
+                            true,
+                                allFullProductAttributesDto.ProducerLines
                         );
                     }
 
@@ -592,12 +595,13 @@ namespace SyncClient
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // Tracked entities are discarded so that pending or failed changes from this run
                 // are not saved by a later SaveChanges on the same context.
                 _context.ChangeTracker.Clear();
-
+                _logger.LogError($"Error with exception: {ex}");
+                await ApplicationLogWriteLogPOS("SyncIn", "ProductsAttributes", ex.Message, false);
             }
         }
 

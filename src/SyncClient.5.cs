@@ -36,11 +36,10 @@ namespace SyncClient
 
                 foreach (PriceListDto item in dtoPriceList)
                 {
-                    // The watermark is recomputed on every loop pass, after the previous list's
-                    // details were upserted. Later price lists therefore ask only for rows newer
-                    // than anything already saved, including rows from earlier lists. An empty
-                    // table falls back to 1900, which fetches everything.
-                    var maxModifyTime = _context.PriceListsDetails.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                    // Each price list has its own watermark, the newest detail saved for that list,
+                    // so it asks only for its own rows newer than those. A list with no details
+                    // falls back to 1900, which fetches everything.
+                    var maxModifyTime = _context.PriceListsDetails.Where(x => x.PriceListId == item.PriceListId).Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
                     _logger.LogInformation("Getting PriceListDetails");
                     await ApplicationLogWriteLogPOS("SyncIn", "PriceListDetails","Getting Price List Detials", true);
                     // The round-trip "o" format contains colons and a plus sign, so it has to be
@@ -50,8 +49,8 @@ namespace SyncClient
                     var dtoDetail = await GetBigDtos<PriceListsDetailDto, PriceListsDetail>(url);
                     if (dtoDetail.Count() > 0)
                     {
-                        if (!dtoDetail
-                        .Any(x => productIds.Contains(x.ProductId)))
+                        if (dtoDetail
+                        .Any(x => !productIds.Contains(x.ProductId)))
                         {
                             throw new Exception("Unknown product found, exiting");
                         }

@@ -69,7 +69,7 @@ namespace SyncClient
                 Timeout = TimeSpan.FromHours(1)
             };
 
-            var byteArray = Encoding.ASCII.GetBytes("SYNC_USER:SYNC_PASSWORD");
+            var byteArray = Encoding.ASCII.GetBytes(_configuration["SyncWebApiUser"] + ":" + _configuration["SyncWebApiPassword"]);
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
 
             _logger.LogDebug("Using Server Endpoint " + endpoint);
@@ -345,18 +345,18 @@ namespace SyncClient
                 }
 
                 // The DTO carries the server's product id. It is resolved to the local ProductId
-                // by matching Product.ExternalCode.
+                // by matching Product.ExternalCode; with no such product it stays as sent.
                 if (entity is Entities.Entities.Style styleObj && dto is StyleDto styleDto)
                 {
                     var product = await _context.Products.FirstOrDefaultAsync(x => x.ExternalCode == styleDto.ProductId.ToString());
-                    styleObj.ProductId = product.ProductId;
+                    styleObj.ProductId = product?.ProductId ?? styleObj.ProductId;
                 }
 
                 // The style is resolved the same way, through Style.ExternalCode.
                 if (entity is Entities.Entities.StyleBarcode styleBarcode && dto is StyleBarcodeDto styleBarcodeDto)
                 {
                     var style = await _context.Styles.FirstOrDefaultAsync(x => x.ExternalCode == styleBarcodeDto.StyleId.ToString());
-                    styleBarcode.StyleId = style.StyleId;
+                    styleBarcode.StyleId = style?.StyleId ?? styleBarcode.StyleId;
                 }
 
                 // Counts are read before saving because the save clears the change tracker.
@@ -459,7 +459,7 @@ namespace SyncClient
                     }
                     else
                     {
-                        _logger.LogError($"Failed to get DTOs for object {typeof(TEntity)}", ex);
+                        _logger.LogError(ex, $"Failed to get DTOs for object {typeof(TEntity)}");
                         await ApplicationLogWriteLogPOS("SyncIn", $"Failed to get DTOs for object {typeof(TEntity)}", ex.Message, false);
                         throw;
                     }
@@ -534,7 +534,7 @@ namespace SyncClient
                     }
                     else
                     {
-                        _logger.LogError($"Failed to get DTOs for object {typeof(TEntity)}", ex);
+                        _logger.LogError(ex, $"Failed to get DTOs for object {typeof(TEntity)}");
                         await ApplicationLogWriteLogPOS("SyncIn", $"Failed to get DTOs for object {typeof(TEntity)}", ex.Message, false);
                         throw;
                     }

@@ -35,6 +35,7 @@ namespace Dtos
     public class ProductFeatureDto
     {
         public int ProductFeatureId { get; set; }
+        public string? ProductId { get; set; }
     }
 
     public class ProductSupplierDto

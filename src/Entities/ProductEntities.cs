@@ -39,6 +39,7 @@ namespace Entities.Entities
     public class ProductFeature
     {
         public int ProductFeatureId { get; set; }
+        public string? ProductId { get; set; }
     }
 
     public class ProductSupplier

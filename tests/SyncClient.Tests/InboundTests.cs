@@ -38,6 +38,14 @@ namespace SyncClient.Tests
             store.Table("StoreSetup", new[] { new { StoreSetupId = 1, StoreId = 7, ParameterName = "IsOpticalClient", ParameterValue = "True" } });
             store.Table("Prescribers", Rows(2, i => new { PrescriberId = i }));
             Catalogue(store, 1, 2);
+            // No local product or style has these external codes: styles and barcodes keep HQ's ids.
+            store.Table("Products", Rows(2, i => new { ProductId = $"{i:D4}", ExternalCode = $"X{i}", DistributionStoreClusterId = 4, ModifyTime = new DateTime(2026, 3, 1) }));
+            store.Table("Styles", Rows(2, i => new { StyleId = 100 + i, ProductId = $"{i:D4}", ExternalCode = $"S{i}", ModifyTime = new DateTime(2026, 3, 1) }));
+            store.Table("ProductFeatures", new[] { new { ProductFeatureId = 1, ProductId = "0001", ModifyTime = new DateTime(2026, 3, 1) } });
+            // List 2's detail is older than list 1's; list 3 names a product the store doesn't have.
+            store.Table("PriceLists", Rows(3, i => new { PriceListId = i }));
+            store.Table("PriceListDetails/2", new[] { new { PriceListDetailId = 3, PriceListId = 2, ProductId = "0001", ModifyTime = new DateTime(2026, 1, 1) } });
+            store.Table("PriceListDetails/3", new[] { "0001", "0099" }.Select((id, i) => new { PriceListDetailId = 4 + i, PriceListId = 3, ProductId = id, ModifyTime = new DateTime(2026, 1, 1) }));
             store.Table("Promotions/Ids", new[] { 1 });
             store.Table("Promotions", new[] { new { PromotionId = 1, LastUpdateTime = new DateTime(2026, 3, 1) } });
             store.Table("PromotionDetails/1", new[] { new { PromotionDetailId = 1, PromotionId = 1 } });
@@ -47,7 +55,8 @@ namespace SyncClient.Tests
             store.Table("ProductImages/Ids", new[] { 1 });
             store.Table("Translations", new[] { new { TranslationId = 1, Category = "Causes", Key = "2", Name = "Rotura" } });
             // Rows HQ no longer has.
-            store.Seed(new Promotion { PromotionId = 9, PromotionDetails = { new PromotionDetail { PromotionDetailId = 9 } } }, new ProductImage { ProductImageId = 9 });
+            store.Seed(new Promotion { PromotionId = 9, PromotionDetails = { new PromotionDetail { PromotionDetailId = 9 } } }, new ProductImage { ProductImageId = 9 },
+                new ProductFeature { ProductFeatureId = 9, ProductId = "0002" }, new ProductFeature { ProductFeatureId = 8, ProductId = "0005" });
 
             await store.RunAsync("StartSyncInPOS");
 
@@ -57,11 +66,12 @@ namespace SyncClient.Tests
             Assert.Equal("True", db.StoreSetups.Single().ParameterValue);
             Assert.Equal(2, db.Prescribers.Count());
             Assert.Equal(new byte[] { 1, 2 }, db.Products.Find("0001")!.ImageIcon);
-            Assert.Equal(2, db.ProductFeatures.Count());
+            Assert.Equal([1, 8], db.ProductFeatures.Select(f => f.ProductFeatureId).Order());
             Assert.Equal(2, db.ProductSuppliers.Count());
             Assert.Equal(["0001", "0002"], db.Styles.OrderBy(s => s.StyleId).Select(s => s.ProductId));
             Assert.Equal([101, 102], db.StyleBarcodes.OrderBy(b => b.Barcode).Select(b => b.StyleId));
-            Assert.Equal(2, db.PriceListsDetails.Count());
+            Assert.Equal([1, 2, 3], db.PriceListsDetails.Select(d => d.PriceListDetailId).Order());
+            Assert.Contains(db.ApplicationLogs, l => l.Message == "Unknown product found, exiting");
             Assert.Equal(1, db.PromotionDetails.Single().PromotionId);
             Assert.Equal(7, db.PromotionStores.Single().StoreId);
             Assert.Equal(1, db.PromotionDetailsExcluded.Single().PromotionId);
@@ -232,8 +242,12 @@ namespace SyncClient.Tests
             store.Seed(new Zone { ZoneId = 5 }, new ProductAttributes3 { ProductAttribute3Id = 1, Name = "Old" });
 
             await store.RunAsync("SyncProductsAttributes");
+            // A failed download is logged as a failure.
+            File.Delete(Path.Combine(store.Data, "Products", "AllAttributes.json"));
+            await store.RunAsync("SyncProductsAttributes");
 
             using var db = store.Db();
+            Assert.False(db.ApplicationLogs.Single(l => l.Entity == "ProductsAttributes").Success);
             Assert.Equal(2, db.Vats.Count());
             Assert.Equal(1, db.UnitsOfMeasure.Count());
             Assert.Equal("New", db.ProductAttributes3.Single().Name);
