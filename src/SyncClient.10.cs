@@ -186,9 +186,8 @@ public partial class SyncClient
     /// </summary>
     private async Task SyncOutWorkOrders()
     {
-        // The whole method is inside one try. An exception on any order ends the loop and skips
-        // SaveChangesAsync, so TransferTime values already set for earlier orders in this run are
-        // not persisted.
+        // An exception on one order is logged and the loop goes on, so the TransferTime values
+        // set for the orders HQ accepted are still saved.
         try
         {
             _logger.LogInformation("Starting SyncOutWorkOrders");
@@ -202,6 +201,7 @@ public partial class SyncClient
                 .ToListAsync();
             _logger.LogInformation($"Found {workOrders.Count} Orders to be synced out.");
             foreach (Entities.Entities.Order order in workOrders)
+            try
             {
                 var orderDTO = _mapper.Map<Dtos.OrderDto>(order);
                 var json = JsonSerializer.Serialize(orderDTO, _jsonOptions);
@@ -220,6 +220,10 @@ public partial class SyncClient
                 {
                     _logger.LogInformation($"Something went wrong with syncing Order {order.OrderId}");
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Something went wrong when inserting WorkOrders into HQ DB");
             }
 
             await _context.SaveChangesAsync();
@@ -246,6 +250,7 @@ public partial class SyncClient
             List<Dtos.ProductContainerDto> asd = new List<Dtos.ProductContainerDto>();
             _mapper.Map(productContainers, asd);
             foreach (ProductContainer productContainer in productContainers)
+            try
             {
                 var productContainerDTO = _mapper.Map<Dtos.ProductContainerDto>(productContainer);
                 var json = JsonSerializer.Serialize(productContainerDTO, _jsonOptions);
@@ -262,6 +267,10 @@ public partial class SyncClient
                 {
                     _logger.LogInformation($"Something went wrong with syncing ProductContainer {productContainer.ProductContainerId}");
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Something went wrong when inserting ProductContainers into HQ DB");
             }
 
             await _context.SaveChangesAsync();

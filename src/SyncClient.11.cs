@@ -236,7 +236,7 @@ namespace SyncClient
 					// One parameter per id (@id0, @id1, ...). SQL Server accepts about 2100
 					// parameters per command, so a larger delete list fails.
 					var parameters = contactsToDeleteFromStore.Select((id, index) => $"@id{index}").ToArray();
-					var sql = $"DELETE FROM [Contacts] WHERE [BussinessPartner] = 0 AND ([CustomerType] IS NULL OR [CustomerType].[IsFinal] = 1) AND [ContactId] IN ({string.Join(",", parameters)})";
+					var sql = $"DELETE FROM [Contacts] WHERE [BussinessPartner] = 0 AND ([CustomerTypeId] IS NULL OR [CustomerTypeId] IN (SELECT [CustomerTypeId] FROM [CustomerTypes] WHERE [IsFinal] = 1)) AND [ContactId] IN ({string.Join(",", parameters)})";
 
 					var sqlParameters = contactsToDeleteFromStore
 						.Select((id, index) => new SqlParameter($"@id{index}", id))
@@ -758,8 +758,8 @@ namespace SyncClient
 			}
 		}
 		/// <summary>
-		/// Any incoming store order clears all local purchase orders. Stock is then adjusted per
-		/// style, with the dispatched quantity defaulting to 0.
+		/// Each incoming store order replaces the local one with its id; other local store orders
+		/// stay. Stock is then adjusted per style, with the dispatched quantity defaulting to 0.
 		/// </summary>
 		public async Task StoreOrderFlow()
 		{
@@ -772,8 +772,10 @@ namespace SyncClient
 
 				if (stores.Any())
 				{
-					var toDelete = await _context.PurchaseOrders.ToListAsync();
-					_context.PurchaseOrders.RemoveRange(toDelete);
+					var toDelete = await _context.StoreOrders.Where(d => stores.Select(s => s.StoreOrderId).Contains(d.StoreOrderId)).ToListAsync();
+					_context.StoreOrders.RemoveRange(toDelete);
+					await _context.SaveChangesAsync();
+					_context.StoreOrders.AddRange(stores);
 				}
 
 				foreach (var storeDto in storeDtos)
@@ -990,7 +992,7 @@ namespace SyncClient
 					if (contactsToDeleteFromStore.Any())
 					{
 						var parameters = contactsToDeleteFromStore.Select((id, index) => $"@id{index}").ToArray();
-						var sql = $"DELETE FROM [Contacts] WHERE [BussinessPartner] = 0 AND ([CustomerType] IS NULL OR [CustomerType].[IsFinal] = 1) AND [ContactId] IN ({string.Join(",", parameters)})";
+						var sql = $"DELETE FROM [Contacts] WHERE [BussinessPartner] = 0 AND ([CustomerTypeId] IS NULL OR [CustomerTypeId] IN (SELECT [CustomerTypeId] FROM [CustomerTypes] WHERE [IsFinal] = 1)) AND [ContactId] IN ({string.Join(",", parameters)})";
 
 						var sqlParameters = contactsToDeleteFromStore
 							.Select((id, index) => new SqlParameter($"@id{index}", id))

@@ -400,7 +400,7 @@ namespace SyncClient
             // stopped on an exception leaves no such entry. It is written before the application
             // log is sent out.
             await ApplicationLogWriteLogPOS("SyncIn",
-                    "SyncInPOS Ended", "SyncInPOS Ended", false);
+                    "SyncInPOS Ended", "SyncInPOS Ended", true);
 
             if (syncStoreDto.IsSyncInApplicationLogEnabled)
             {
@@ -469,7 +469,7 @@ namespace SyncClient
             // marks a run that stopped early.
             _logger.LogInformation($"SyncInSS Ended.");
             await ApplicationLogWriteLogPOS("SyncIn",
-                    "SyncInSS Ended", "SyncInSS Ended", false);
+                    "SyncInSS Ended", "SyncInSS Ended", true);
         }
 
     }

@@ -287,9 +287,7 @@ namespace SyncClient
                 await SyncOutApplicationLogHQR();
 
                 _logger.LogInformation("Ended SyncOutPos");
-                // The closing entry is written with false, the same flag the catch block uses for
-                // errors.
-                await ApplicationLogWriteLogPOS("SyncOut", "SyncOutPos", $"Ended SyncOutPos", false);
+                await ApplicationLogWriteLogPOS("SyncOut", "SyncOutPos", $"Ended SyncOutPos", true);
             }
             catch (Exception e)
             {

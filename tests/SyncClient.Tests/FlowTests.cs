@@ -29,7 +29,9 @@ namespace SyncClient.Tests
             // Contact 2, a business partner of the store, is listed but not updated.
             void Contacts(int company) => store.Table("Contacts", new object[] { new { ContactId = 1, CompanyId = 2, IsFinal = true },
                 new { ContactId = 2, CompanyId = 2, BussinessPartner = true, IsFinal = false }, new { ContactId = 3, CompanyId = company, IsFinal = true } });
-            store.Seed(new Contact { ContactId = 1, CompanyId = 1, IsFinal = true }, new Contact { ContactId = 2, BussinessPartner = true });
+            // Direct contacts 4 and 6 are no longer at HQ; contact 5's type is not final.
+            store.Seed(new Contact { ContactId = 1, CompanyId = 1, IsFinal = true }, new Contact { ContactId = 2, BussinessPartner = true }, new Contact { ContactId = 4 },
+                new Contact { ContactId = 5, CustomerType = new CustomerType { CustomerTypeId = 1, IsFinal = false } }, new Contact { ContactId = 6, CustomerType = new CustomerType { CustomerTypeId = 2, IsFinal = true } });
 
             Contacts(2);
             var log = await store.RunAsync("ContactsFlow");
@@ -37,7 +39,7 @@ namespace SyncClient.Tests
             await store.RunAsync("ContactsFlow");
 
             using var db = store.Db();
-            Assert.Equal([(1, 2), (2, null), (3, 4)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId)));
+            Assert.Equal([(1, 2), (2, null), (3, 4), (5, null)], db.Contacts.OrderBy(c => c.ContactId).AsEnumerable().Select(c => (c.ContactId, c.CompanyId)));
             Assert.Equal(2, ActiveContact(store));
             Assert.Contains("EXEC spGetContactTables @masterDbName=Master, @masterAlternativeAddressesName=AlternativeAddresses, @masterContactClusterDetailName=ContactClusterDetails", log);
         }
@@ -48,6 +50,8 @@ namespace SyncClient.Tests
             await using var store = await StoreFixture.StartAsync();
             store.Table("Store", new[] { new { StoreId = 7 } });
             store.Table("Contacts", new[] { new { ContactId = 5, CompanyId = 2 }, new { ContactId = 6, CompanyId = 2 } });
+            // A direct contact HQ no longer has.
+            store.Seed(new Contact { ContactId = 4, CompanyId = 1 });
 
             var log = await store.RunAsync("ContactsGeneralFlow");
             Assert.Equal(5, ActiveContact(store));
@@ -231,16 +235,20 @@ namespace SyncClient.Tests
         }
 
         [Fact]
-        public async Task StoreOrderFlowClearsPurchaseOrdersAndTakesTheDispatchedStock()
+        public async Task StoreOrderFlowReplacesTheStoreOrdersHqSendsAndTakesTheDispatchedStock()
         {
             await using var store = await StoreFixture.StartAsync();
-            store.Table("StoreOrders", new[] { new { StoreOrderId = 1, StoreId = 7, PurchaseOrderId = 1, StyleOrderSizeProducts = new[] { new { StoreOrderDetailId = 1, StyleId = 11, DispatchedQuantity = 6 } } } });
-            store.Seed([new PurchaseOrder { PurchaseOrderGuid = Guid.NewGuid(), PurchaseOrderId = 9 }, .. Style11()]);
+            object StoreOrder(int id, int purchaseOrder) => new { StoreOrderId = id, StoreId = 7, PurchaseOrderId = purchaseOrder, StyleOrderSizeProducts = new[] { new { StoreOrderDetailId = id, StyleId = 11, DispatchedQuantity = 6 } } };
+            store.Table("StoreOrders", new[] { StoreOrder(1, 1) });
+            store.Seed([new PurchaseOrder { PurchaseOrderGuid = Guid.NewGuid(), PurchaseOrderId = 9 }, new StoreOrder { StoreOrderId = 8, CreateStoreId = 7 }, .. Style11()]);
 
             var log = await store.RunAsync("StoreOrderFlow");
+            store.Table("StoreOrders", new[] { StoreOrder(1, 3), StoreOrder(2, 2) });
+            await store.RunAsync("StoreOrderFlow");
 
             using var db = store.Db();
-            Assert.Empty(db.PurchaseOrders);
+            Assert.Equal(9, db.PurchaseOrders.Single().PurchaseOrderId);
+            Assert.Equal([(1, 3), (2, 2), (8, null)], db.StoreOrders.OrderBy(o => o.StoreOrderId).AsEnumerable().Select(o => (o.StoreOrderId, o.PurchaseOrderId)));
             Assert.Contains(OpenDepositOfStyle11 + "6, @Year=", log);
         }
 
