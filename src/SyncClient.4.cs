@@ -52,8 +52,6 @@ namespace SyncClient
                     await _context.SaveChangesAsync();
                 }
 
-                // Changes made at the server while the lines below are synced are asked for again
-                // on the next run.
                 var syncStartTime = DateTime.Now;
                 foreach (var producerLine in producerLines)
                 {

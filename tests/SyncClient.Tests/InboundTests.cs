@@ -20,7 +20,7 @@ namespace SyncClient.Tests
             store.Table("StoreClusters", new[] { new { StoreClusterId = 4, ClusterCategoryId = 1 } });
             store.Table("StoreClusterDetails", new[] { new { StoreClusterDetailId = 1, StoreClusterId = 4, StoreId = 7 } });
             store.Table("Products", products.Select(i => new { ProductId = $"{i:D4}", ExternalCode = $"{i:D4}", Name = $"Product {i}", DistributionStoreClusterId = 4, ModifyTime = new DateTime(2026, 3, 1).AddMinutes(i) }));
-            store.Table("ProductFeatures", products.Select(i => new { ProductFeatureId = i, ModifyTime = new DateTime(2026, 3, 1) }));
+            store.Table("ProductFeatures", products.Select(i => new { ProductFeatureId = i, ProductId = $"{i:D4}", ModifyTime = new DateTime(2026, 3, 1) }));
             store.Table("ProductSuppliers", products.Select(i => new { ProductSupplierId = i, ProductId = $"{i:D4}", ModifyTime = new DateTime(2026, 3, 1) }));
             store.Table("Styles", products.Select(i => new { StyleId = 100 + i, ProductId = $"{i:D4}", ExternalCode = $"{100 + i}", StyleCode = i, ModifyTime = new DateTime(2026, 3, 1) }));
             store.Table("StyleBarcodes", products.Select(i => new { Barcode = $"84{i:D6}", StyleId = 100 + i, ModifyTime = new DateTime(2026, 3, 1) }));
@@ -41,7 +41,6 @@ namespace SyncClient.Tests
             // No local product or style has these external codes: styles and barcodes keep HQ's ids.
             store.Table("Products", Rows(2, i => new { ProductId = $"{i:D4}", ExternalCode = $"X{i}", DistributionStoreClusterId = 4, ModifyTime = new DateTime(2026, 3, 1) }));
             store.Table("Styles", Rows(2, i => new { StyleId = 100 + i, ProductId = $"{i:D4}", ExternalCode = $"S{i}", ModifyTime = new DateTime(2026, 3, 1) }));
-            store.Table("ProductFeatures", new[] { new { ProductFeatureId = 1, ProductId = "0001", ModifyTime = new DateTime(2026, 3, 1) } });
             // List 2's detail is older than list 1's; list 3 names a product the store doesn't have.
             store.Table("PriceLists", Rows(3, i => new { PriceListId = i }));
             store.Table("PriceListDetails/2", new[] { new { PriceListDetailId = 3, PriceListId = 2, ProductId = "0001", ModifyTime = new DateTime(2026, 1, 1) } });
@@ -66,7 +65,7 @@ namespace SyncClient.Tests
             Assert.Equal("True", db.StoreSetups.Single().ParameterValue);
             Assert.Equal(2, db.Prescribers.Count());
             Assert.Equal(new byte[] { 1, 2 }, db.Products.Find("0001")!.ImageIcon);
-            Assert.Equal([1, 8], db.ProductFeatures.Select(f => f.ProductFeatureId).Order());
+            Assert.Equal([1, 2, 8], db.ProductFeatures.Select(f => f.ProductFeatureId).Order());
             Assert.Equal(2, db.ProductSuppliers.Count());
             Assert.Equal(["0001", "0002"], db.Styles.OrderBy(s => s.StyleId).Select(s => s.ProductId));
             Assert.Equal([101, 102], db.StyleBarcodes.OrderBy(b => b.Barcode).Select(b => b.StyleId));
