@@ -774,7 +774,6 @@ namespace SyncClient
 				{
 					var toDelete = await _context.StoreOrders.Where(d => stores.Select(s => s.StoreOrderId).Contains(d.StoreOrderId)).ToListAsync();
 					_context.StoreOrders.RemoveRange(toDelete);
-					await _context.SaveChangesAsync();
 					_context.StoreOrders.AddRange(stores);
 				}
 
