@@ -8,9 +8,9 @@ namespace SyncClient
 {
     public partial class SyncClient
     {
-        // The flows in SyncClient.11.cs read head office through the same client and endpoint as
-        // the other steps, and take the values they pass to the store database's procedures from
-        // the settings.
+        // The flows in SyncClient.RemoteFlows.cs read head office through the same client and
+        // endpoint as the other steps, and take the values they pass to the store database's
+        // procedures from the settings.
         private HttpClient _httpClient => client;
         private string _remoteBaseUrl => _configuration["SyncWebApiEndpoint"]!;
         private string? _masterDbName => _configuration["MasterDbName"];
