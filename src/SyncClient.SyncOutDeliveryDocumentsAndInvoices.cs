@@ -4,9 +4,7 @@ using Entities.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Net.Http.Json;
-using EntityFrameworkQueryableExtensions = Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions;
 using JsonSerializer = System.Text.Json.JsonSerializer;
-using HttpClientJsonExtensions = System.Net.Http.Json.HttpClientJsonExtensions;
 
 namespace SyncClient;
 
@@ -19,8 +17,7 @@ public partial class SyncClient
         // their TransferredTime set below. Only certified and received documents not yet
         // transferred qualify.
         var deliveryDocuments =
-            await EntityFrameworkQueryableExtensions.ToListAsync(
-                EntityFrameworkQueryableExtensions.Include(_context.DeliveryDocuments, x => x.DeliveryDocumentDetails)
+            await _context.DeliveryDocuments.Include(x => x.DeliveryDocumentDetails)
                     .ThenInclude(d => d.DeliveryDocumentSns)
                     .Include(x => x.DeliveryDocumentDetails)
                     .ThenInclude(d => d.MovementDeliveryDocumentDetails)
@@ -28,7 +25,7 @@ public partial class SyncClient
                     .ThenInclude(d => d.MovementEntranceGoodsDeliveryDetails)
                     .Include(x => x.EntranceGoods)
                     .Where(x => x.StoreId == storeId && x.CertifyTime != null && x.ReceiveTime != null &&
-                                x.TransferTime == null));
+                                x.TransferTime == null).ToListAsync();
         _logger.LogInformation($"Found {deliveryDocuments.Count} delivery documents to be synced out.");
         // Each document has its own try, so one failing mapping or request does not stop the
         // others.
@@ -67,8 +64,7 @@ public partial class SyncClient
                         // until the next run.
                         await client.GetFromJsonAsync<DateTime>("Server\\Time");
                         var httpResponseMessage =
-                            await HttpClientJsonExtensions.PostAsJsonAsync(client, "DeliveryDocuments",
-                                deliveryDocumentDto, _jsonOptions);
+                            await client.PostAsJsonAsync("DeliveryDocuments", deliveryDocumentDto, _jsonOptions);
                         if (httpResponseMessage.IsSuccessStatusCode)
                         {
                             _logger.LogInformation(
@@ -111,13 +107,12 @@ public partial class SyncClient
     {
         _logger.LogInformation("Starting SyncOutInvoicesHQR");
         var invoices = 
-                    await EntityFrameworkQueryableExtensions.ToListAsync(
-                    _context.Invoices.Include(x => x.InvoiceDetails)
+                    await _context.Invoices.Include(x => x.InvoiceDetails)
                     .Where(x => x.TransferTime == null)
                         .GroupJoin(_context.Contacts, i => i.ContactId, c => c.ContactId,
                         (Invoice, Contact) => new {Invoice, Contact = Contact.FirstOrDefault()})
                         .Where(x => x.Contact == null || x.Contact.TransferTime != null)
-                        .Select(x => x.Invoice));
+                        .Select(x => x.Invoice).ToListAsync();
         
         
         _logger.LogInformation($"Found {invoices.Count} invoices to be synced out.");
@@ -128,7 +123,7 @@ public partial class SyncClient
                 var json = JsonSerializer.Serialize(invoiceDto, _jsonOptions);
                 _logger.LogDebug(json);
                 var response =
-                    await HttpClientJsonExtensions.PostAsJsonAsync(client, "Invoices", invoiceDto, _jsonOptions);
+                    await client.PostAsJsonAsync("Invoices", invoiceDto, _jsonOptions);
                 if (response.IsSuccessStatusCode)
                 {
                     _logger.LogInformation(
