@@ -33,13 +33,13 @@ namespace SyncClient
             {
                 var producerLines = await _context.ProducerLinesToDownloads.ToListAsync();
 
-                var it = _context.IntegrationTimestamps.FirstOrDefault(x => x.Partner == "IPOS" && x.EntityName == "ImportByProducerLine");
+                var integrationTimestamp = _context.IntegrationTimestamps.FirstOrDefault(x => x.Partner == "IPOS" && x.EntityName == "ImportByProducerLine");
 
                 // On the first run a record is created with the current time and saved at once, so
                 // the first import for each line asks only for changes made after this moment.
-                if (it == null)
+                if (integrationTimestamp == null)
                 {
-                    it = new IntegrationTimestamp
+                    integrationTimestamp = new IntegrationTimestamp
                     {
                         Partner = "IPOS",
                         EntityName = "ImportByProducerLine",
@@ -48,57 +48,55 @@ namespace SyncClient
                         LastExecutionTime = DateTime.Now
                     };
 
-                    _context.Set<IntegrationTimestamp>().Add(it);
+                    _context.Set<IntegrationTimestamp>().Add(integrationTimestamp);
                     await _context.SaveChangesAsync();
                 }
 
                 var syncStartTime = DateTime.Now;
                 foreach (var producerLine in producerLines)
                 {
-                    var queryParams2 = new List<KeyValuePair<string, string>>
+                    var queryParams = new List<KeyValuePair<string, string>>
                     {
                          new KeyValuePair<string, string>("producerLineId", producerLine.ProducerLineId.ToString())
                     };
 
                     // All producer lines share the same starting timestamp, read once from the
                     // record before the loop; the record is not updated until the loop ends.
-                    var timestamputc = it.Timestamp;
-
-                    var timestamp = "o";
+                    var timestamp = integrationTimestamp.Timestamp;
 
                     // The "o" round-trip format keeps the full precision and any offset of the
                     // timestamp, for example 2024-05-01T10:15:30.1234567+02:00, and escaping turns
                     // characters such as ':' and '+' into percent codes so the value survives as a
                     // query string parameter.
-                    var timestampp2 = Uri.EscapeDataString(timestamputc.ToString(timestamp));
+                    var lastUpdateTimeUri = Uri.EscapeDataString(timestamp.ToString("o"));
 
                     // Products are fetched with their styles and barcodes nested, filtered by
                     // producer line and by the stored timestamp, and paged on lastProductId.
-                    var fpDtos = await SyncEntityAsync<FullProductDto, Product>(
+                    var fullProductDtos = await SyncEntityAsync<FullProductDto, Product>(
                         "Products/ExternalCode",
                         "lastProductId",
                         null,
                         dto => new object[] { dto.ProductId },
                         false,
-                        timestampp2,
+                        lastUpdateTimeUri,
                         0,
                         null,
-                        queryParams2);
+                        queryParams);
 
-                    var allProductsDto2 = new List<ProductDto>();
+                    var allProductDtos = new List<ProductDto>();
                     var allStyleDtos = new List<StyleDto>();
                     var allStyleBarcodeDtos = new List<StyleBarcodeDto>();
 
                     // The nested result is flattened into three separate lists so that each level
                     // can be upserted with its own key and matching rule.
-                    foreach (var fpDto in fpDtos)
+                    foreach (var fullProductDto in fullProductDtos)
                     {
-                        allProductsDto2.Add(_mapper.Map<FullProductDto, ProductDto>(fpDto));
+                        allProductDtos.Add(_mapper.Map<FullProductDto, ProductDto>(fullProductDto));
                         // Styles and barcodes may be null on the server payload; a null list is
                         // treated as having no children.
-                        if (fpDto.Styles != null)
+                        if (fullProductDto.Styles != null)
                         {
-                            foreach (var style in fpDto.Styles)
+                            foreach (var style in fullProductDto.Styles)
                             {
                                 allStyleDtos.Add(_mapper.Map<FullStyleDto, StyleDto>(style));
                                 if (style.StyleBarcodes != null)
@@ -119,7 +117,7 @@ namespace SyncClient
 
                         dto => new object[] { dto.ProductId },
                         false,
-                        allProductsDto2,
+                        allProductDtos,
                         async dto => await _context.Products.FirstOrDefaultAsync(e => e.ExternalCode == dto.ProductId)
                     );
 
@@ -145,11 +143,11 @@ namespace SyncClient
                 // The stored timestamp is the start of this sync, written only after every producer
                 // line has been synced, so one failure leaves it unchanged and the next run
                 // re-requests everything changed since the previous successful run.
-                it.Timestamp = syncStartTime;
-                it.LastExecutionNumber += 1;
-                it.LastExecutionTime = DateTime.Now;
+                integrationTimestamp.Timestamp = syncStartTime;
+                integrationTimestamp.LastExecutionNumber += 1;
+                integrationTimestamp.LastExecutionTime = DateTime.Now;
 
-                _context.IntegrationTimestamps.Update(it);
+                _context.IntegrationTimestamps.Update(integrationTimestamp);
                 await _context.SaveChangesAsync();
             }
             catch (Exception ex)
@@ -168,11 +166,8 @@ namespace SyncClient
         {
             try
             {
-                var allFullProductAttributesDto = new FullProductAttributesDto();
-
-                // The empty instance created above is replaced by the response, which can be null,
-                // hence the check that follows.
-                allFullProductAttributesDto = await client.GetFromJsonAsync<FullProductAttributesDto>("Products/AllAttributes");
+                // The response can be null, hence the check that follows.
+                var allFullProductAttributesDto = await client.GetFromJsonAsync<FullProductAttributesDto>("Products/AllAttributes");
 
                 if (allFullProductAttributesDto != null)
                 {

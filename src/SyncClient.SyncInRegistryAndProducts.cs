@@ -114,8 +114,7 @@ namespace SyncClient
                 _logger.LogInformation("Getting PromotionStores");
                 await ApplicationLogWriteLogPOS("SyncIn", "PromotionStores", "Getting PromotionStores", true);
 
-                var dtos = new List<PromotionStoreDto>();
-                dtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>("PromotionStores" + $"?storeId={storeId}&cashregisterId={cashRegister}");
+                var dtos = await client.GetFromJsonAsync<List<PromotionStoreDto>>("PromotionStores" + $"?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(dtos, "PromotionStores");
 
                 foreach (var dto in dtos)
@@ -209,7 +208,7 @@ namespace SyncClient
                 // newer layouts. An empty table falls back to 1900-01-01, which fetches
                 // everything. The "o" format keeps full precision and the offset, and it is
                 // URL-escaped because it contains ':' and '+'.
-                var lastLayoutUpdateTime = _context.Layouts.Max(x => (DateTime?)x.LastUpdateTime) ?? new DateTime(1900, 1, 1);
+                var lastLayoutUpdateTime = _context.Layouts.Max(x => x.LastUpdateTime) ?? new DateTime(1900, 1, 1);
                 var lastUpdateTimeUri = Uri.EscapeDataString(lastLayoutUpdateTime.ToString("o"));
 
                 tableName = "Layouts";
@@ -247,7 +246,7 @@ namespace SyncClient
             {
                 // The product watermark is the newest local ModifyTime. An empty table uses
                 // 1900-01-01, which requests the full catalogue.
-                var lastProductUpdateTime = _context.Products.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                var lastProductUpdateTime = _context.Products.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastUpdateTimeUri = Uri.EscapeDataString(lastProductUpdateTime.ToString("o"));
 
                 var distributionStoreClusterId = GetDistributionStoreClusterId(storeId);
@@ -292,14 +291,14 @@ namespace SyncClient
                     await _context.Database.ExecuteSqlRawAsync("DELETE FROM ProductSuppliers WHERE ProductId IN (" + placeholders + ")", chunk.Select(id => (object)(id ?? "")));
                 }
                 tableName = "ProductSuppliers";
-                var productSupplerDtos = await SyncEntityAsync<ProductSupplierDto, ProductSupplier>("ProductSuppliers", "lastProductSupplierId", lastEntityValue: null, dto => [dto.ProductSupplierId],
+                var productSupplierDtos = await SyncEntityAsync<ProductSupplierDto, ProductSupplier>("ProductSuppliers", "lastProductSupplierId", lastEntityValue: null, dto => [dto.ProductSupplierId],
                     autoIdentity: true, lastUpdateTimeUri: lastUpdateTimeUri, companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
-                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, dto => [dto.ProductSupplierId], useIdentityInsert: true, productSupplerDtos);
+                await UpsertDtos<ProductSupplierDto, ProductSupplier>(tableName, dto => [dto.ProductSupplierId], useIdentityInsert: true, productSupplierDtos);
 
 
                 // Styles and barcodes each keep their own watermark, because their ModifyTime
                 // values change independently of products.
-                var lastStyleUpdateTime = _context.Styles.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                var lastStyleUpdateTime = _context.Styles.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastStyleUpdateTimeUri = Uri.EscapeDataString(lastStyleUpdateTime.ToString("o"));
 
                 tableName = "Styles";
@@ -307,7 +306,7 @@ namespace SyncClient
                     companyId: companyId, distributionStoreClusterId: distributionStoreClusterId, additionalQueryParams: null);
                 await UpsertDtos<StyleDto, Style>(tableName, dto => [dto.StyleId], useIdentityInsert: true, styleDtos);
 
-                var lastStyleBarcodeUpdateTime = _context.StyleBarcodes.Max(x => (DateTime?)x.ModifyTime) ?? new DateTime(1900, 1, 1);
+                var lastStyleBarcodeUpdateTime = _context.StyleBarcodes.Max(x => x.ModifyTime) ?? new DateTime(1900, 1, 1);
                 var lastStyleBarcodeUpdateUri = Uri.EscapeDataString(lastStyleBarcodeUpdateTime.ToString("o"));
 
                 // Barcodes are keyed by the barcode string itself, not by a numeric id.

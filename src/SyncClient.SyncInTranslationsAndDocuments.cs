@@ -89,10 +89,10 @@ namespace SyncClient
                     goodsAppearances.Name = translation.Name;
                     break;
                 case "ItemTemplates":
-                    var iemTemplates = _context.Find<ItemTemplate>(Convert.ToInt32(translation.Key));
-                    if (iemTemplates is null)
+                    var itemTemplates = _context.Find<ItemTemplate>(Convert.ToInt32(translation.Key));
+                    if (itemTemplates is null)
                         break;
-                    iemTemplates.Name = translation.Name;
+                    itemTemplates.Name = translation.Name;
                     break;
                 case "Materials":
                     var materials = _context.Find<Material>(Convert.ToInt32(translation.Key));
@@ -258,7 +258,7 @@ namespace SyncClient
                     _logger.LogInformation("Getting AlternativeAddresses");
                     await ApplicationLogWriteLogPOS("SyncIn", "AlternativeAddresses", "Getting AlternativeAddresses", true);
 
-                    List<AlternativeAddressDto> alternativeAdressDtos = new List<AlternativeAddressDto>();
+                    List<AlternativeAddressDto> alternativeAddressDtos = new List<AlternativeAddressDto>();
 
                     // Keyset paging: each request asks for rows after the last id already
                     // received. This assumes the service returns rows in ascending
@@ -267,16 +267,15 @@ namespace SyncClient
                     int lastAlternativeAddressId = 0;
                     while (true)
                     {
-                        List<AlternativeAddressDto> alternativeAdressDto = new List<AlternativeAddressDto>();
                         try
                         {
-                            alternativeAdressDto = await client.GetFromJsonAsync<List<AlternativeAddressDto>>($"AlternativeAddresses?storeId={storeId}&cashregisterId={cashRegister}&top={top}&lastAlternativeAddressId={lastAlternativeAddressId}");
-                            alternativeAdressDtos.AddRange(alternativeAdressDto);
+                            var dtos = await client.GetFromJsonAsync<List<AlternativeAddressDto>>($"AlternativeAddresses?storeId={storeId}&cashregisterId={cashRegister}&top={top}&lastAlternativeAddressId={lastAlternativeAddressId}");
+                            alternativeAddressDtos.AddRange(dtos);
                             // A page shorter than top is the last one. A full last page costs one
                             // extra request, which comes back empty or as 404.
-                            if (alternativeAdressDto.Count < top)
+                            if (dtos.Count < top)
                                 break;
-                            lastAlternativeAddressId = alternativeAdressDto.Last().AlternativeAddressId;
+                            lastAlternativeAddressId = dtos.Last().AlternativeAddressId;
                         }
                         catch (HttpRequestException ex) when (ex.Message.Contains("404 (Not Found)"))
                         {
@@ -291,9 +290,9 @@ namespace SyncClient
                             throw;
                         }
                     }
-                    CheckDtos(alternativeAdressDtos, "AlternativeAdresses");
+                    CheckDtos(alternativeAddressDtos, "AlternativeAdresses");
 
-                    await UpsertDtos<AlternativeAddressDto, Entities.Entities.AlternativeAddress>("AlternativeAddresses", dto => [dto.AlternativeAddressId], true, alternativeAdressDtos);
+                    await UpsertDtos<AlternativeAddressDto, Entities.Entities.AlternativeAddress>("AlternativeAddresses", dto => [dto.AlternativeAddressId], true, alternativeAddressDtos);
 
                     await MarkTableAsUpdated("AlternativeAddresses".ToLower());
                 }

@@ -258,8 +258,7 @@ namespace SyncClient
 
                 await ApplicationLogWriteLogPOS("SyncIn", tableName, "Initializing " + tableName, true);
 
-                var dtos = new List<TDto>();
-                dtos = await client.GetFromJsonAsync<List<TDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
+                var dtos = await client.GetFromJsonAsync<List<TDto>>(tableName + $"?storeId={storeId}&cashregisterId={cashRegister}");
                 CheckDtos(dtos, tableName);
 
                 await UpsertDtos<TDto, TEntity>(tableName, keySelector, useIdentityInsert, dtos);
@@ -437,10 +436,9 @@ namespace SyncClient
 
             while (true)
             {
-                var results = new List<TDto>();
                 try
                 {
-                    results = await client.GetFromJsonAsync<List<TDto>>(url);
+                    var results = await client.GetFromJsonAsync<List<TDto>>(url);
                     dtos.AddRange(results);
                     rowCount = results.Count;
                     // Example: 2500 rows arrive as pages of 1000, 1000 and 500. Exactly 2000 rows
@@ -509,10 +507,9 @@ namespace SyncClient
             var allDtos = new List<TDto>();
             while (true)
             {
-                var dtos = new List<TDto>();
                 try
                 {
-                    dtos = await client.GetFromJsonAsync<List<TDto>>(url);
+                    var dtos = await client.GetFromJsonAsync<List<TDto>>(url);
                     allDtos.AddRange(dtos);
 
                     if (dtos.Count < top)
