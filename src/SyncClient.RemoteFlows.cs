@@ -767,21 +767,21 @@ namespace SyncClient
 			try
 			{
 				string tableName = "StoreOrders";
-				var storeDtos = await GetRemoteData<StoreOrderDto>(tableName);
-				var stores = _mapper.Map<List<StoreOrder>>(storeDtos);
+				var storeOrderDtos = await GetRemoteData<StoreOrderDto>(tableName);
+				var storeOrders = _mapper.Map<List<StoreOrder>>(storeOrderDtos);
 
-				if (stores.Any())
+				if (storeOrders.Any())
 				{
-					var toDelete = await _context.StoreOrders.Where(d => stores.Select(s => s.StoreOrderId).Contains(d.StoreOrderId)).ToListAsync();
+					var toDelete = await _context.StoreOrders.Where(d => storeOrders.Select(s => s.StoreOrderId).Contains(d.StoreOrderId)).ToListAsync();
 					_context.StoreOrders.RemoveRange(toDelete);
-					_context.StoreOrders.AddRange(stores);
+					_context.StoreOrders.AddRange(storeOrders);
 				}
 
-				foreach (var storeDto in storeDtos)
+				foreach (var storeOrderDto in storeOrderDtos)
 				{
 
-					var purchaseOrderDto = stores.Where(d => d.PurchaseOrderId == storeDto.PurchaseOrderId && d.StoreId == storeDto.StoreId).FirstOrDefault();
-					var purchaseDetails = purchaseOrderDto.StyleOrderSizeProducts.Select(d => new
+					var storeOrder = storeOrders.Where(d => d.PurchaseOrderId == storeOrderDto.PurchaseOrderId && d.StoreId == storeOrderDto.StoreId).FirstOrDefault();
+					var purchaseDetails = storeOrder.StyleOrderSizeProducts.Select(d => new
 					{
 						StyleId = d.StyleId,
 						Quantity = (int)(d.DispatchedQuantity ?? 0)
@@ -846,11 +846,11 @@ namespace SyncClient
 						.ToListAsync();
 
 					var itemHeadersToDelete = await _context.ItemTemplates
-						.Where(pstyle => itemTemplateHeaderToDeleteIds.Contains((int)pstyle.ItemTemplateId))
+						.Where(template => itemTemplateHeaderToDeleteIds.Contains(template.ItemTemplateId))
 						.ToListAsync();
 
 					var itemDetailsListToDelete = await _context.ItemTemplateDetails
-						.Where(pstyle => itemTemplateHeaderToDeleteIds.Contains((int)pstyle.ItemTemplateId))
+						.Where(detail => itemTemplateHeaderToDeleteIds.Contains((int)detail.ItemTemplateId))
 						.ToListAsync();
 
 					if (itemDetailsListToDelete.Any())

@@ -192,10 +192,10 @@ namespace SyncClient
                     break;
                 case "Products":
                     // Product keys are strings, so the key is passed to Find without conversion.
-                    var productDetails = _context.Find<Product>(translation.Key);
-                    if (productDetails is null)
+                    var product = _context.Find<Product>(translation.Key);
+                    if (product is null)
                         break;
-                    productDetails.Name = translation.Name;
+                    product.Name = translation.Name;
                     break;
                 case "PromotionTypes":
                     var promotionTypes = _context.Find<PromotionType>(Convert.ToInt32(translation.Key));

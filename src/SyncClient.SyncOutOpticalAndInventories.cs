@@ -73,19 +73,19 @@ public partial class SyncClient
             .Where(x => x.StoreId == this.storeId)
             .Where(x=>x.Contact.TransferTime!=null).ToListAsync();
         _logger.LogInformation($"Found {clinicalStatuses.Count} ClinicalStatuses to be synced out.");
-        foreach (ClinicalStatus csHQR in clinicalStatuses)
+        foreach (ClinicalStatus clinicalStatus in clinicalStatuses)
         {
             try
             {
-                var clinicalStatusesDTOHQR = _mapper.Map<Dtos.ClinicalStatusDto>(csHQR);
-                var json = JsonSerializer.Serialize(clinicalStatusesDTOHQR, _jsonOptions);
+                var clinicalStatusDto = _mapper.Map<Dtos.ClinicalStatusDto>(clinicalStatus);
+                var json = JsonSerializer.Serialize(clinicalStatusDto, _jsonOptions);
                 _logger.LogDebug(json);
-                var response = await client.PostAsJsonAsync("ClinicalStatus", clinicalStatusesDTOHQR, _jsonOptions);
+                var response = await client.PostAsJsonAsync("ClinicalStatus", clinicalStatusDto, _jsonOptions);
 
                 if (response.IsSuccessStatusCode)
                 {
-                    _logger.LogInformation($"ClinicalStatus with id:{clinicalStatusesDTOHQR.ClinicalStatusId} synced out successfully");
-                    csHQR.TransferTime = DateTime.Now;
+                    _logger.LogInformation($"ClinicalStatus with id:{clinicalStatusDto.ClinicalStatusId} synced out successfully");
+                    clinicalStatus.TransferTime = DateTime.Now;
                     continue;
                 }
 
@@ -93,7 +93,7 @@ public partial class SyncClient
             }
             catch (Exception ex)
             {
-                _logger.LogError($"Exception syncing ClinicalStatus with id:{csHQR.ClinicalStatusId}: {ex}");
+                _logger.LogError($"Exception syncing ClinicalStatus with id:{clinicalStatus.ClinicalStatusId}: {ex}");
             }
         }
         
@@ -247,8 +247,8 @@ public partial class SyncClient
                 .Where(pc => pc.ProductContainerType.Code == "IB" || pc.ProductContainerType.Code == "AR" || pc.ProductContainerType.IsSyncEnabled == true)
                 .ToListAsync();
             _logger.LogInformation($"Found {productContainers.Count} Inventories Product Containers to be synced out.");
-            List<Dtos.ProductContainerDto> asd = new List<Dtos.ProductContainerDto>();
-            _mapper.Map(productContainers, asd);
+            List<Dtos.ProductContainerDto> productContainerDtos = new List<Dtos.ProductContainerDto>();
+            _mapper.Map(productContainers, productContainerDtos);
             foreach (ProductContainer productContainer in productContainers)
             try
             {
@@ -287,24 +287,24 @@ public partial class SyncClient
     {
         
         _logger.LogInformation("Starting SyncOutInventories");
-        List<Inventory> inventoreis = await _context.Inventories
+        List<Inventory> inventories = await _context.Inventories
             .Include(x => x.InventoryDetails)
             .Include(x => x.InventoryContainers)
             .Where(x => x.TransferTime == null).ToListAsync();
-        _logger.LogInformation($"Found {inventoreis.Count} Inventories to be synced out.");
-        foreach (Inventory inventories in inventoreis)
+        _logger.LogInformation($"Found {inventories.Count} Inventories to be synced out.");
+        foreach (Inventory inventory in inventories)
         {
             try
             {
-                var inventoryDTO = _mapper.Map<Dtos.InventoryDto>(inventories);
+                var inventoryDTO = _mapper.Map<Dtos.InventoryDto>(inventory);
                 var json = JsonSerializer.Serialize(inventoryDTO, _jsonOptions);
                 _logger.LogDebug(json);
                 var response = await client.PostAsJsonAsync("Inventories", inventoryDTO, _jsonOptions);
 
                 if (response.IsSuccessStatusCode)
                 {
-                    _logger.LogInformation($"Inventory with ID {inventories.InventoryId} synced out");
-                    inventories.TransferTime = DateTime.Now;
+                    _logger.LogInformation($"Inventory with ID {inventory.InventoryId} synced out");
+                    inventory.TransferTime = DateTime.Now;
                     continue;
                 }
                 _logger.LogError(response.Content.ReadAsStringAsync().Result);
